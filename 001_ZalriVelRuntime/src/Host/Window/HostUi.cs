@@ -1,0 +1,103 @@
+using System.Numerics;
+using ImGuiNET;
+
+namespace ZalriVel.Runtime.Host.Window;
+
+/// <summary>The host's ImGui interface: the menu bar, the open panels and the popups.</summary>
+public sealed class HostUi : IUserInterface
+{
+    private HostContext? _host;
+    private Exception? _crash;
+    private int _modTotal = -1, _modCurrent;
+    private string _modName = "";
+
+    public bool BlocksStartup => PopupManager.AnyOpen;
+    public bool BlocksExit => _crash != null;
+
+    public void Load(HostContext host)
+    {
+        _host = host;
+        ImGui.StyleColorsDark();
+        PopupManager.Register(new NoticePopup());
+    }
+
+    public void BeginFrame(double delta)
+    {
+        MenuRegistry.OpenThisFrame = false;
+        HostWindow.NewFrame(delta);
+    }
+
+    public void Draw()
+    {
+        Autohide.Update();
+        HostWindow.SetCursorHidden(Autohide.CursorHidden);
+        if (Autohide.BarVisible) DrawMenuBar();
+        PanelManager.Draw();
+        PopupManager.Draw();
+        DrawModLoading();
+        DrawCrash();
+        HostWindow.Render();
+    }
+
+    public void EndFrame() { }
+
+    public void Close() => _host = null;
+
+    public void ShowNotice(string message) => NoticePopup.Show(message);
+
+    public void ReportCrash(Exception error)
+    {
+        Console.WriteLine("[Host] crash: " + error);
+        _crash = error;
+    }
+
+    public void BeginModLoading(int total) => (_modTotal, _modCurrent, _modName) = (total, 0, "");
+
+    public void UpdateModLoading(int current, string name) => (_modCurrent, _modName) = (current, name);
+
+    public void EndModLoading() => _modTotal = -1;
+
+    private void DrawMenuBar()
+    {
+        // Translucent while it overlays the picture.
+        if (Autohide.BarOverlay) ImGui.PushStyleVar(ImGuiStyleVar.Alpha, 0.9f);
+        if (ImGui.BeginMainMenuBar())
+        {
+            if (ImGui.BeginMenu(Localization.T("menu.file")))
+            {
+                MenuRegistry.OpenThisFrame = true;
+                if (ImGui.MenuItem(Localization.T("menu.file.quit"))) _host?.Window.Close();
+                ImGui.EndMenu();
+            }
+            ImGui.EndMainMenuBar();
+        }
+        if (Autohide.BarOverlay) ImGui.PopStyleVar();
+    }
+
+    private void DrawModLoading()
+    {
+        if (_modTotal < 0) return;
+        var viewport = ImGui.GetMainViewport();
+        ImGui.SetNextWindowPos(viewport.GetCenter(), ImGuiCond.Always, new Vector2(0.5f, 0.5f));
+        ImGui.SetNextWindowSize(new Vector2(420, 0) * Theme.Scale);
+        ImGui.Begin("###mods", ImGuiWindowFlags.NoDecoration | ImGuiWindowFlags.NoSavedSettings | ImGuiWindowFlags.NoInputs);
+        ImGui.TextUnformatted(Localization.T("mods.loading", _modCurrent, _modTotal));
+        ImGui.ProgressBar(_modTotal == 0 ? 1f : (float)_modCurrent / _modTotal, new Vector2(-1, 0), _modName);
+        ImGui.End();
+    }
+
+    private void DrawCrash()
+    {
+        if (_crash == null) return;
+        var viewport = ImGui.GetMainViewport();
+        ImGui.SetNextWindowPos(viewport.GetCenter(), ImGuiCond.Always, new Vector2(0.5f, 0.5f));
+        ImGui.SetNextWindowSize(new Vector2(640, 360) * Theme.Scale);
+        ImGui.Begin(Localization.T("crash.title") + "###crash", ImGuiWindowFlags.NoCollapse | ImGuiWindowFlags.NoSavedSettings);
+        ImGui.TextWrapped(_crash.Message);
+        ImGui.BeginChild("trace", new Vector2(0, -ImGui.GetFrameHeightWithSpacing()));
+        ImGui.TextUnformatted(_crash.ToString());
+        ImGui.EndChild();
+        if (ImGui.Button(Localization.T("crash.dismiss"))) _crash = null;
+        ImGui.End();
+    }
+}
