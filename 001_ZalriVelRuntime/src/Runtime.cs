@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using ZalriVel.Runtime.Bios;
 using ZalriVel.Runtime.Config;
 using ZalriVel.Runtime.Host;
 using ZalriVel.Runtime.Host.Window;
@@ -6,7 +7,7 @@ using ZalriVel.Runtime.Host.Window;
 namespace ZalriVel.Runtime;
 
 /// <summary>The runtime host: the session log, the settings, the window and its UI loop.</summary>
-public static class Runtime
+public static partial class Runtime
 {
     private static readonly Stopwatch Clock = new();
 
@@ -35,6 +36,41 @@ public static class Runtime
         Ui.Draw();
         Ui.EndFrame();
         HostWindow.Present();
+        return true;
+    }
+
+    /// <summary>The BIOS ROM the boot loaded (zeros when none was).</summary>
+    public static byte[] Bios { get; } = new byte[512 * 1024];
+
+    /// <summary>
+    /// The boot steps after the start, each pumping frames until its screen is answered. False
+    /// when the window closed first.
+    /// </summary>
+    public static bool Boot()
+    {
+        // The BIOS question is asked once: a saved path, even an empty one, is an answer.
+        if (!BiosImage.Available() && ConfigManager.Game.BiosPath == null)
+        {
+            var bios = PanelManager.Get<BiosPickerPopup>()!;
+            bios.Show();
+            if (!WaitWhile(() => bios.IsOpen)) return false;
+        }
+        if (ConfigManager.Game.SavePath == null)
+        {
+            var saves = PanelManager.Get<SavePickerPopup>()!;
+            saves.ShowForSetup();
+            if (!WaitWhile(() => saves.IsOpen)) return false;
+        }
+        BiosImage.TryLoad(Bios);
+        Console.WriteLine(BiosImage.Loaded ? "[bios] BIOS loaded" : "[bios] no BIOS loaded, running without one");
+        return true;
+    }
+
+    /// <summary>Pumps frames while <paramref name="busy"/> holds. False when the window closed first.</summary>
+    public static bool WaitWhile(Func<bool> busy)
+    {
+        while (busy())
+            if (!Pump()) return false;
         return true;
     }
 

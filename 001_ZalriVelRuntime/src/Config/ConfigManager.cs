@@ -84,4 +84,6 @@ public sealed class GameConfig
 
     /// <summary>The save folder; null while never chosen, empty for the default one.</summary>
     public string? SavePath { get; set; }
+
+    // More game settings.
 }

@@ -4,7 +4,7 @@ using ImGuiNET;
 namespace ZalriVel.Runtime.Host.Window;
 
 /// <summary>The host's ImGui interface: the menu bar, the open panels and the popups.</summary>
-public sealed class HostUi : IUserInterface
+public sealed partial class HostUi : IUserInterface
 {
     private HostContext? _host;
     private Exception? _crash;
@@ -19,6 +19,9 @@ public sealed class HostUi : IUserInterface
         _host = host;
         ImGui.StyleColorsDark();
         PopupManager.Register(new NoticePopup());
+        PanelManager.Register(new BiosPickerPopup());
+        PanelManager.Register(new SavePickerPopup());
+        // More panels and popups.
     }
 
     public void BeginFrame(double delta)
@@ -66,7 +69,27 @@ public sealed class HostUi : IUserInterface
             if (ImGui.BeginMenu(Localization.T("menu.file")))
             {
                 MenuRegistry.OpenThisFrame = true;
+                if (ImGui.MenuItem(Localization.T("menu.file.save_folder"))) PanelManager.Get<SavePickerPopup>()?.Show();
+                // More File menu items.
                 if (ImGui.MenuItem(Localization.T("menu.file.quit"))) _host?.Window.Close();
+                ImGui.EndMenu();
+            }
+            if (ImGui.BeginMenu(Localization.T("menu.mods")))
+            {
+                MenuRegistry.OpenThisFrame = true;
+                // Mods menu items.
+                ImGui.EndMenu();
+            }
+            if (ImGui.BeginMenu(Localization.T("menu.debug")))
+            {
+                MenuRegistry.OpenThisFrame = true;
+                // Debug menu items.
+                ImGui.EndMenu();
+            }
+            if (ImGui.BeginMenu(Localization.T("menu.help")))
+            {
+                MenuRegistry.OpenThisFrame = true;
+                // Help menu items.
                 ImGui.EndMenu();
             }
             ImGui.EndMainMenuBar();

@@ -76,7 +76,7 @@ internal sealed class SavePickerPopup : IPanel
         ImGui.Spacing();
         // Shows the folder in use now. A newly saved path only applies from the next launch, so
         // this can differ from the field.
-        ImGuiEx.TextDisabled($"Currently: {UserData.Dir}");
+        ImGuiUtils.TextDisabled($"Currently: {UserData.Dir}");
         ImGui.Spacing();
 
         const float browseWidth = 80f;
