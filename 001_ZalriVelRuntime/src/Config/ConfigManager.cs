@@ -85,5 +85,8 @@ public sealed class GameConfig
     /// <summary>The save folder; null while never chosen, empty for the default one.</summary>
     public string? SavePath { get; set; }
 
+    /// <summary>The keyboard key bound to each console button.</summary>
+    public KeyBindings Keys { get; set; } = new();
+
     // More game settings.
 }
