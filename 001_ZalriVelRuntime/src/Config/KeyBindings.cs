@@ -11,4 +11,6 @@ public sealed class KeyBindings
     public string R1 { get; set; } = "E";
     public string Start { get; set; } = "Enter";
     public string Select { get; set; } = "Backspace";
+
+    public KeyBindings Copy() => (KeyBindings)MemberwiseClone();
 }

@@ -21,6 +21,8 @@ public sealed partial class HostUi : IUserInterface
         PopupManager.Register(new NoticePopup());
         PanelManager.Register(new BiosPickerPopup());
         PanelManager.Register(new SavePickerPopup());
+        PopupManager.Register(new ControlsPopup());
+        PopupManager.Register(new SettingsPopup());
         // More panels and popups.
     }
 
@@ -89,6 +91,7 @@ public sealed partial class HostUi : IUserInterface
             if (ImGui.BeginMenu(Localization.T("menu.help")))
             {
                 MenuRegistry.OpenThisFrame = true;
+                if (ImGui.MenuItem(Localization.T("help.controls"))) PopupManager.Open<ControlsPopup>();
                 // Help menu items.
                 ImGui.EndMenu();
             }

@@ -1,0 +1,105 @@
+using System.Reflection;
+using Silk.NET.Input;
+using ZalriVel.Runtime.Bios;
+using ZalriVel.Runtime.Config;
+using ZalriVel.Runtime.Host.Window;
+
+namespace ZalriVel.Tests;
+
+/// <summary>The BIOS and save folder pickers, the BIOS load, and the key bindings.</summary>
+public class SetupPickerTests
+{
+    private static object? Call(object target, string method, params object[] args)
+        => target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(target, args);
+
+    [SkippableFact]
+    public void BiosPickerSavesAnExistingFileOfAnySizeAndRefusesAMissingOne()
+    {
+        TestHost.Start();
+        TestHost.FreshSettings();
+        var file = Path.Combine(TestHost.NewFolder(), "small.bin");
+        File.WriteAllBytes(file, new byte[1000]);
+        var picker = new BiosPickerPopup();
+
+        ConfigManager.Game.BiosPath = file + ".missing";
+        picker.Show();
+        Call(picker, "TryConfirm");
+        Assert.True(picker.IsOpen);
+        ConfigManager.Load();
+        Assert.Null(ConfigManager.Game.BiosPath);
+
+        ConfigManager.Game.BiosPath = file;
+        picker.Show();
+        Call(picker, "TryConfirm");
+        ConfigManager.Load();
+        Assert.Equal(file, ConfigManager.Game.BiosPath);
+        Assert.False(picker.IsOpen);
+    }
+
+    [SkippableFact]
+    public void SavePickerWriteTestsTheFolderBeforeSavingIt()
+    {
+        TestHost.Start();
+        TestHost.FreshSettings();
+        var blocker = Path.Combine(TestHost.NewFolder(), "file");
+        File.WriteAllText(blocker, "");
+        var picker = new SavePickerPopup();
+
+        ConfigManager.Game.SavePath = Path.Combine(blocker, "saves");
+        picker.ShowForSetup();
+        Call(picker, "TryConfirm");
+        Assert.True(picker.IsOpen);
+        ConfigManager.Load();
+        Assert.Null(ConfigManager.Game.SavePath);
+
+        var folder = Path.Combine(TestHost.NewFolder(), "new", "saves");
+        ConfigManager.Game.SavePath = folder;
+        picker.ShowForSetup();
+        Call(picker, "TryConfirm");
+        Assert.False(picker.IsOpen);
+        Assert.True(Directory.Exists(folder));
+        ConfigManager.Load();
+        Assert.Equal(folder, ConfigManager.Game.SavePath);
+    }
+
+    [Fact]
+    public void BiosLoadFallsBackToTheNamesInTheWorkingFolder()
+    {
+        TestHost.FreshSettings();
+        var before = Directory.GetCurrentDirectory();
+        Directory.SetCurrentDirectory(TestHost.NewFolder());
+        try
+        {
+            ConfigManager.Game.BiosPath = "gone.bin";
+            Assert.False(BiosImage.Available());
+            File.WriteAllBytes("bios.bin", [1, 2, 3]);
+            var rom = new byte[512 * 1024];
+            Assert.True(BiosImage.Available());
+            BiosImage.TryLoad(rom);
+            Assert.True(BiosImage.Loaded);
+            Assert.Equal(new byte[] { 1, 2, 3, 0 }, rom[..4]);
+        }
+        finally { Directory.SetCurrentDirectory(before); }
+    }
+
+    [Fact]
+    public void ControlsShowTheBoundKeyAndARebindSavesIt()
+    {
+        TestHost.FreshSettings();
+        var controls = new ControlsPopup();
+        Assert.Equal("X", Call(controls, "KeyOf", "Cross"));
+        ConfigManager.Game.Keys.Circle = "";
+        Assert.Equal("-", Call(controls, "KeyOf", "Circle"));
+
+        var settings = new SettingsPopup();
+        settings.Open();
+        settings.Listen("Cross");
+        settings.OnKey(Key.V);
+        settings.Listen("Square");
+        settings.OnKey(Key.Escape);
+        settings.Save();
+        ConfigManager.Load();
+        Assert.Equal("V", Call(controls, "KeyOf", "Cross"));
+        Assert.Equal("Z", Call(controls, "KeyOf", "Square"));
+    }
+}
