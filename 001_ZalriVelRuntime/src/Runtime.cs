@@ -24,6 +24,8 @@ public static partial class Runtime
         Ui.Load(new HostContext(HostWindow.Gl, HostWindow.Window, HostWindow.Input));
         Clock.Restart();
         Console.WriteLine("[Host] window open");
+        // The disc picker opens now, so the launcher's language step finds it.
+        CheckDisc();
     }
 
     /// <summary>Runs one host frame: events, the UI, the swap. False once the window closes.</summary>
@@ -34,8 +36,11 @@ public static partial class Runtime
         Clock.Restart();
         Ui.BeginFrame(delta);
         Ui.Draw();
+        DevCapture.AfterRender(HostWindow.Gl, HostWindow.Window.FramebufferSize.X, HostWindow.Window.FramebufferSize.Y);
+        SamplePad();
         Ui.EndFrame();
         HostWindow.Present();
+        OnPresent();
         return true;
     }
 
@@ -48,6 +53,8 @@ public static partial class Runtime
     /// </summary>
     public static bool Boot()
     {
+        // No boot step before a good disc is picked.
+        if (!WaitWhile(() => Ui!.PickingDisc)) return false;
         // The BIOS question is asked once: a saved path, even an empty one, is an answer.
         if (!BiosImage.Available() && ConfigManager.Game.BiosPath == null)
         {
@@ -83,12 +90,14 @@ public static partial class Runtime
 
     public static void Stop()
     {
+        StopGame();
         if (Ui == null) return;
         SaveView();
         Ui.Close();
         Ui = null;
         HostWindow.Shutdown();
         Console.WriteLine("[Host] window closed");
+        Console.WriteLine("[present] " + PresentStats.Report());
     }
 
     /// <summary>Saves the view settings.</summary>

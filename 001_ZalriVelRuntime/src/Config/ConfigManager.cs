@@ -89,4 +89,7 @@ public sealed class GameConfig
     public KeyBindings Keys { get; set; } = new();
 
     // More game settings.
+
+    /// <summary>The disc image (.cue) the game boots from; null until one is chosen.</summary>
+    public string? CdPath { get; set; }
 }

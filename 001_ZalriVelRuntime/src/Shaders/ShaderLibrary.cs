@@ -51,7 +51,7 @@ public sealed class ShaderLibrary
         try
         {
             string full = FullPath(relative);
-            if (full.StartsWith(Root, StringComparison.Ordinal) && File.Exists(full)) File.Delete(full);
+            if (full.StartsWith(Root + Path.DirectorySeparatorChar, StringComparison.Ordinal) && File.Exists(full)) File.Delete(full);
         }
         catch (Exception ex) { Console.Error.WriteLine($"[Shaders] failed to remove {relative}: {ex.Message}"); }
         // rescans even when nothing was deleted or deletion failed, so Version always bumps.

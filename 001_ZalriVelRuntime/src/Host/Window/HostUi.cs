@@ -11,7 +11,7 @@ public sealed partial class HostUi : IUserInterface
     private int _modTotal = -1, _modCurrent;
     private string _modName = "";
 
-    public bool BlocksStartup => PopupManager.AnyOpen;
+    public bool BlocksStartup => PopupManager.AnyOpen || PickingDisc;
     public bool BlocksExit => _crash != null;
 
     public void Load(HostContext host)
@@ -24,6 +24,8 @@ public sealed partial class HostUi : IUserInterface
         PopupManager.Register(new ControlsPopup());
         PopupManager.Register(new SettingsPopup());
         // More panels and popups.
+        PanelManager.Register(new InterpDebugPanel());
+        PopupManager.Register(new DebugModePopup());
     }
 
     public void BeginFrame(double delta)
@@ -73,6 +75,7 @@ public sealed partial class HostUi : IUserInterface
                 MenuRegistry.OpenThisFrame = true;
                 if (ImGui.MenuItem(Localization.T("menu.file.save_folder"))) PanelManager.Get<SavePickerPopup>()?.Show();
                 // More File menu items.
+                if (Setup != null && ImGui.MenuItem(Localization.T("menu.file.setup"))) Setup();
                 if (ImGui.MenuItem(Localization.T("menu.file.quit"))) _host?.Window.Close();
                 ImGui.EndMenu();
             }
@@ -86,6 +89,8 @@ public sealed partial class HostUi : IUserInterface
             {
                 MenuRegistry.OpenThisFrame = true;
                 // Debug menu items.
+                if (ImGui.MenuItem(Localization.T("menu.debug.interp"))) PanelManager.Get<InterpDebugPanel>()!.IsOpen = true;
+                LevelSelectMenu.Draw();
                 ImGui.EndMenu();
             }
             if (ImGui.BeginMenu(Localization.T("menu.help")))

@@ -76,12 +76,12 @@ namespace Verdite.Core
         }
 
         /// <summary>
-        /// Counts distinct projected strings with ordinal comparison; an empty sequence gives 0,
+        /// Counts distinct projected strings, ignoring case; an empty sequence gives 0,
         /// which callers treat like 1 (no conflict).
         /// </summary>
         static int Distinct<T>(IEnumerable<T> items, Func<T, string> key)
         {
-            var seen = new HashSet<string>();
+            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var i in items) seen.Add(key(i));
             return seen.Count;
         }

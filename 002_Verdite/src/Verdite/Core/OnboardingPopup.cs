@@ -483,7 +483,7 @@ internal sealed partial class OnboardingPopup : Popup
         uint Col(ImGuiCol c) => ImGui.ColorConvertFloat4ToU32(style.Colors[(int)c]);
         var rounding = style.FrameRounding;
         draw.AddRectFilled(min, max, Col(hovered ? ImGuiCol.FrameBgHovered : ImGuiCol.FrameBg), rounding);
-        draw.AddRect(min, max, Col(hovered ? ImGuiCol.NavHighlight : ImGuiCol.Border),
+        draw.AddRect(min, max, Col(hovered ? ImGuiCol.NavCursor : ImGuiCol.Border),
             rounding, 0, (hovered ? 2.5f : 1f) * s);
 
         var ink = Col(ImGuiCol.Text);
@@ -825,7 +825,7 @@ internal sealed partial class OnboardingPopup : Popup
     /// <summary>A bar in the gutter just left of the panel, from <paramref name="top"/> to <paramref name="bottom"/>.</summary>
     private static void GutterBar(float top, float bottom)
     {
-        var left = ImGui.GetWindowPos().X + ImGui.GetWindowContentRegionMin().X - 8 * UiScale;
+        var left = ImGui.GetWindowPos().X + ImGui.GetCursorStartPos().X - 8 * UiScale;
         var color = ImGui.ColorConvertFloat4ToU32(ImGui.GetStyle().Colors[(int)ImGuiCol.Text]);
         ImGui.GetWindowDrawList().AddRectFilled(new Vector2(left, top),
             new Vector2(left + 3 * UiScale, bottom), color);
@@ -902,7 +902,7 @@ internal sealed partial class OnboardingPopup : Popup
             var floor = slider.MinLabel is { } marked && v <= slider.Min + 1e-6;
             // The marked text becomes the slider's format string, so its percent signs are doubled
             // to print as written.
-            var format = floor ? T(marked).Replace("%", "%%") : slider.Format;
+            var format = floor ? T(slider.MinLabel!).Replace("%", "%%") : slider.Format;
             ImGui.SetNextItemWidth(ImGui.GetContentRegionAvail().X);
             if (_focus)
             {

@@ -1,3 +1,6 @@
+using Verdite.Core;
+using Verdite.Launcher.Build;
+using Verdite2.Launcher;
 using ZalriVel.Runtime;
 
 namespace Verdite.Launcher;
@@ -7,9 +10,11 @@ internal static class Program
 {
     private static void Main()
     {
+        Runtime.DiscFiles = ShippedConfig.DiscFiles;
         Runtime.Start("Verdite");
         // Boot steps.
-        Runtime.Boot();
+        LanguageStep.Run();
+        if (Runtime.Boot() && SetupStep.Run()) Runtime.StartGame();
         Runtime.Run();
     }
 }
