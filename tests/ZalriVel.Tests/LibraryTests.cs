@@ -302,7 +302,7 @@ public class LibraryTests
         public readonly Card[] Cards = [new() { Title = "one", Enabled = true, Draggable = true, Actions = [("A", "act", false)] },
             new() { Title = "two", Enabled = true, Draggable = true }];
         public readonly List<CardResult>[] Results = [[], []];
-        public readonly Queue<(Vector2 At, bool Down)> Script = new();
+        private readonly Queue<(Vector2 At, bool Down)> Script = new();
         public int Header = -1;
         public Vector2 HeaderButton, Toggle, Action, Grip, Second;
 
@@ -312,6 +312,8 @@ public class LibraryTests
             ImGui.SetNextWindowPos(new Vector2(40, 80));
             ImGui.SetNextWindowSize(new Vector2(480, 420));
             ImGui.Begin("###test.cards", ImGuiWindowFlags.NoSavedSettings | ImGuiWindowFlags.NoMove);
+            // Centres of the header's second button, card one's grip, toggle and action, and a point
+            // of card two, as CardUi lays them out (cards pad their content by 12, 10).
             var at = ImGui.GetCursorScreenPos();
             var right = at.X + ImGui.GetContentRegionAvail().X;
             HeaderButton = new Vector2(right - 12 * s, at.Y + 12 * s);

@@ -11,11 +11,13 @@ internal static class TestHost
 {
     private static bool _started;
 
-    /// <summary>Skips on machines without ImGui's native library, else starts the host once.</summary>
+    /// <summary>Skips where ImGui's native library can't be had, else starts the host once.</summary>
     public static void Start()
     {
         Skip.If(RuntimeInformation.ProcessArchitecture != Architecture.X64,
             "ImGui.NET ships its native library for x86-64 only");
+        Skip.IfNot(NativeLibrary.TryLoad("cimgui", typeof(ImGuiNET.ImGui).Assembly, null, out _),
+            "ImGui.NET's native library does not load here (it needs glibc 2.38 or later)");
         if (_started) return;
         ConfigManager.Folder = NewFolder();
         Runtime.Runtime.Start("tests");

@@ -90,6 +90,9 @@ public sealed class GameConfig
 
     // More game settings.
 
+    /// <summary>The asset packs turned off, by id; every other pack is on.</summary>
+    public List<string> DisabledPacks { get; set; } = new();
+
     /// <summary>The disc image (.cue) the game boots from; null until one is chosen.</summary>
     public string? CdPath { get; set; }
 }

@@ -834,7 +834,7 @@ internal sealed class AssetPackEditor : IPanel
     {
         var scale = Theme.Scale;
         var contents = Contents(pack);
-        var mineByHash = contents.Sounds.ToDictionary(s => s.Hash);
+        var mineByHash = contents.Sounds.DistinctBy(s => s.Hash).ToDictionary(s => s.Hash);
         ImGuiUtils.Segmented("sndview", ref _sndView, new[] { "Heard in game", $"In this pack ({contents.Sounds.Count})" });
         ImGui.SameLine();
         ImGui.SetNextItemWidth(170f * scale);
@@ -1149,7 +1149,7 @@ internal sealed class AssetPackEditor : IPanel
         ImGui.TextUnformatted($"Track {file}, channel {channel}");
         ImGui.SameLine();
         ImGui.TextDisabled($"starts at sector {lba}");
-        PlayButton("dx" + Key(file, channel, lba), () => XaOriginal(file, channel, lba), "Play the original");
+        PlayButton("x" + Key(file, channel, lba), () => XaOriginal(file, channel, lba), "Play the original");
         ImGui.SameLine();
         ImGui.TextDisabled("Original");
         var audio = mine?.Audio;

@@ -24,6 +24,9 @@ public sealed partial class HostUi : IUserInterface
         PopupManager.Register(new ControlsPopup());
         PopupManager.Register(new SettingsPopup());
         // More panels and popups.
+        PanelManager.Register(new AssetPackEditor());
+        PopupManager.Register(new NewPackPopup());
+        PopupManager.Register(new ConfirmPopup());
         PanelManager.Register(new InterpDebugPanel());
         PopupManager.Register(new DebugModePopup());
     }
@@ -43,6 +46,7 @@ public sealed partial class HostUi : IUserInterface
         PopupManager.Draw();
         DrawModLoading();
         DrawCrash();
+        ToolUi.Pump();
         HostWindow.Render();
     }
 
@@ -83,6 +87,7 @@ public sealed partial class HostUi : IUserInterface
             {
                 MenuRegistry.OpenThisFrame = true;
                 // Mods menu items.
+                if (ImGui.MenuItem(Localization.T("menu.mods.asset_packs"))) PanelManager.Get<AssetPackEditor>()!.IsOpen = true;
                 ImGui.EndMenu();
             }
             if (ImGui.BeginMenu(Localization.T("menu.debug")))

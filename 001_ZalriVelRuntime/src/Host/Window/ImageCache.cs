@@ -76,7 +76,7 @@ internal sealed class ImageCache
 		gl.TexParameter(Silk.NET.OpenGL.TextureTarget.Texture2D, Silk.NET.OpenGL.TextureParameterName.TextureWrapT, (int)Silk.NET.OpenGL.GLEnum.ClampToEdge);
 		// Thumb must hold W * H * 4 RGBA bytes; for example, 64 by 32 needs 8192.
 		gl.TexImage2D(Silk.NET.OpenGL.TextureTarget.Texture2D, 0, Silk.NET.OpenGL.InternalFormat.Rgba8,
-			(uint)t.W, (uint)t.H, 0, Silk.NET.OpenGL.PixelFormat.Rgba, Silk.NET.OpenGL.PixelType.UnsignedByte, (ReadOnlySpan<byte>)t.Thumb);
+			(uint)t.W, (uint)t.H, 0, Silk.NET.OpenGL.PixelFormat.Rgba, Silk.NET.OpenGL.PixelType.UnsignedByte, in t.Thumb[0]);
 		// Unbinds so later GL calls cannot change this texture by accident.
 		gl.BindTexture(Silk.NET.OpenGL.TextureTarget.Texture2D, 0);
 		return t.GlTex;
