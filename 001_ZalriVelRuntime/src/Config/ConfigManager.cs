@@ -88,8 +88,6 @@ public sealed class GameConfig
     /// <summary>The keyboard key bound to each console button.</summary>
     public KeyBindings Keys { get; set; } = new();
 
-    // More game settings.
-
     /// <summary>The asset packs turned off, by id; every other pack is on.</summary>
     public List<string> DisabledPacks { get; set; } = new();
 

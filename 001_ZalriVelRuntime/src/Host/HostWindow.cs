@@ -52,6 +52,8 @@ void main() { Out_Color = Frag_Color * texture(Texture, Frag_UV.st); }";
 
         _imguiContext = ImGui.CreateContext();
         var io = ImGui.GetIO();
+        // ImGui's window layout is kept beside the settings, not in whatever folder the program started from.
+        unsafe { io.NativePtr->IniFilename = (byte*)Marshal.StringToCoTaskMemUTF8(Path.Combine(Config.ConfigManager.Folder, "imgui.ini")); }
         io.BackendFlags |= ImGuiBackendFlags.RendererHasVtxOffset;
         var size = Window.Size;
         io.DisplaySize = new Vector2(size.X, size.Y);

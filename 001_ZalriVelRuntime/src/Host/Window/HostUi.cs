@@ -23,7 +23,6 @@ public sealed partial class HostUi : IUserInterface
         PanelManager.Register(new SavePickerPopup());
         PopupManager.Register(new ControlsPopup());
         PopupManager.Register(new SettingsPopup());
-        // More panels and popups.
         PanelManager.Register(new AssetPackEditor());
         PopupManager.Register(new NewPackPopup());
         PopupManager.Register(new ConfirmPopup());
@@ -78,7 +77,6 @@ public sealed partial class HostUi : IUserInterface
             {
                 MenuRegistry.OpenThisFrame = true;
                 if (ImGui.MenuItem(Localization.T("menu.file.save_folder"))) PanelManager.Get<SavePickerPopup>()?.Show();
-                // More File menu items.
                 if (Setup != null && ImGui.MenuItem(Localization.T("menu.file.setup"))) Setup();
                 if (ImGui.MenuItem(Localization.T("menu.file.quit"))) _host?.Window.Close();
                 ImGui.EndMenu();
@@ -86,14 +84,12 @@ public sealed partial class HostUi : IUserInterface
             if (ImGui.BeginMenu(Localization.T("menu.mods")))
             {
                 MenuRegistry.OpenThisFrame = true;
-                // Mods menu items.
                 if (ImGui.MenuItem(Localization.T("menu.mods.asset_packs"))) PanelManager.Get<AssetPackEditor>()!.IsOpen = true;
                 ImGui.EndMenu();
             }
             if (ImGui.BeginMenu(Localization.T("menu.debug")))
             {
                 MenuRegistry.OpenThisFrame = true;
-                // Debug menu items.
                 if (ImGui.MenuItem(Localization.T("menu.debug.interp"))) PanelManager.Get<InterpDebugPanel>()!.IsOpen = true;
                 LevelSelectMenu.Draw();
                 ImGui.EndMenu();
@@ -102,7 +98,6 @@ public sealed partial class HostUi : IUserInterface
             {
                 MenuRegistry.OpenThisFrame = true;
                 if (ImGui.MenuItem(Localization.T("help.controls"))) PopupManager.Open<ControlsPopup>();
-                // Help menu items.
                 ImGui.EndMenu();
             }
             ImGui.EndMainMenuBar();

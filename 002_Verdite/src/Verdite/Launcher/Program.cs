@@ -12,7 +12,6 @@ internal static class Program
     {
         Runtime.DiscFiles = ShippedConfig.DiscFiles;
         Runtime.Start("Verdite");
-        // Boot steps.
         LanguageStep.Run();
         if (Runtime.Boot() && SetupStep.Run()) Runtime.StartGame();
         Runtime.Run();
