@@ -42,9 +42,7 @@ public sealed class DiscPickerPopup : Popup
         if (Error.Length > 0)
         {
             ImGui.Spacing();
-            ImGui.PushStyleColor(ImGuiCol.Text, new Vector4(1f, 0.38f, 0.38f, 1f));
-            ImGui.TextWrapped(Error);
-            ImGui.PopStyleColor();
+            ImGuiUtils.TextWrappedColored(new Vector4(1f, 0.38f, 0.38f, 1f), Error);
         }
         ImGui.Spacing();
         ImGui.Separator();
