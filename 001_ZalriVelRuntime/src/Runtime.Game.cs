@@ -1,3 +1,5 @@
+// The game side. Its game thread is a plain stand-in (README) for the recompiled game, which is not
+// here: it only polls for interrupts, so each vblank runs the runtime's own work.
 using Silk.NET.Input;
 using ZalriVel.Runtime.Config;
 using ZalriVel.Runtime.Context;
@@ -66,10 +68,7 @@ public static partial class Runtime
         Console.WriteLine("[game] game side stopped");
     }
 
-    /// <summary>
-    /// The game thread: a plain stand-in (README) for the recompiled game, which is not here. It
-    /// only polls for interrupts, as the game does at its boundaries.
-    /// </summary>
+    /// <summary>The game thread: it only polls for interrupts, as the game does at its boundaries.</summary>
     static void GameLoop(CpuContext cpu, IMemory mem, CancellationToken token)
     {
         try

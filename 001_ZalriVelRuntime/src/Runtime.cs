@@ -15,12 +15,12 @@ public static partial class Runtime
     public static IUserInterface? Ui { get; private set; }
 
     /// <summary>Starts the log, loads the settings, opens the window and loads the UI.</summary>
-    public static void Start(string title, IUserInterface? ui = null)
+    public static void Start(string title)
     {
         SessionLog.Start();
         ConfigManager.Load();
         HostWindow.Open(title, 1280, 720);
-        Ui = ui ?? new HostUi();
+        Ui = new HostUi();
         Ui.Load(new HostContext(HostWindow.Gl, HostWindow.Window, HostWindow.Input));
         Clock.Restart();
         Console.WriteLine("[Host] window open");
@@ -28,10 +28,18 @@ public static partial class Runtime
         CheckDisc();
     }
 
-    /// <summary>Runs one host frame: events, the UI, the swap. False once the window closes.</summary>
+    /// <summary>
+    /// Runs one host frame: events, the UI, the swap. False once the window closes; the popups
+    /// then close too, so every loop that waits on one ends.
+    /// </summary>
     public static bool Pump()
     {
-        if (Ui == null || !HostWindow.PollEvents()) return false;
+        if (Ui == null) return false;
+        if (!HostWindow.PollEvents())
+        {
+            PopupManager.CloseAll();
+            return false;
+        }
         var delta = Math.Max(Clock.Elapsed.TotalSeconds, 1e-4);
         Clock.Restart();
         Ui.BeginFrame(delta);

@@ -15,7 +15,7 @@ internal static unsafe class Glfw
     const string Lib = "libglfw.so.3";
 
     public const int ContextVersionMajor = 0x22002, ContextVersionMinor = 0x22003, OpenGLForwardCompat = 0x22006,
-        OpenGLProfile = 0x22008, OpenGLCoreProfile = 0x32001, Visible = 0x20004,
+        OpenGLProfile = 0x22008, OpenGLCoreProfile = 0x32001,
         Cursor = 0x33001, CursorNormal = 0x34001, CursorHidden = 0x34002,
         Release = 0, Press = 1, Repeat = 2;
 
@@ -39,8 +39,6 @@ internal static unsafe class Glfw
     [DllImport(Lib)] public static extern void glfwSetWindowShouldClose(nint window, int value);
     [DllImport(Lib)] public static extern void glfwGetWindowSize(nint window, out int width, out int height);
     [DllImport(Lib)] public static extern void glfwGetFramebufferSize(nint window, out int width, out int height);
-    [DllImport(Lib)] public static extern void glfwSetWindowTitle(nint window, [MarshalAs(UnmanagedType.LPUTF8Str)] string title);
-    [DllImport(Lib)] public static extern double glfwGetTime();
     [DllImport(Lib)] public static extern nint glfwGetPrimaryMonitor();
     [DllImport(Lib)] public static extern GlfwVidMode* glfwGetVideoMode(nint monitor);
     [DllImport(Lib)] public static extern nint glfwSetKeyCallback(nint window, KeyCallback? callback);
@@ -50,7 +48,6 @@ internal static unsafe class Glfw
     [DllImport(Lib)] public static extern int glfwGetMouseButton(nint window, int button);
     [DllImport(Lib)] public static extern void glfwGetCursorPos(nint window, out double x, out double y);
     [DllImport(Lib)] public static extern void glfwSetInputMode(nint window, int mode, int value);
-    [DllImport(Lib)] public static extern int glfwGetInputMode(nint window, int mode);
     [DllImport(Lib)] public static extern int glfwJoystickPresent(int jid);
     [DllImport(Lib)] public static extern int glfwJoystickIsGamepad(int jid);
     [DllImport(Lib)] public static extern int glfwGetGamepadState(int jid, out GlfwGamepadState state);

@@ -23,7 +23,7 @@ public interface IKeyboard
 
 public interface ICursor
 {
-    CursorMode CursorMode { get; set; }
+    CursorMode CursorMode { set; }
 }
 
 public interface IMouse
@@ -36,7 +36,6 @@ public interface IMouse
 
 public interface IGamepad
 {
-    int Index { get; }
     bool IsConnected { get; }
     IReadOnlyList<Button> Buttons { get; }
     IReadOnlyList<Thumbstick> Thumbsticks { get; }
@@ -148,7 +147,6 @@ internal sealed class GlfwMouse : IMouse, ICursor
 
     public CursorMode CursorMode
     {
-        get => _window.Handle != 0 && Glfw.glfwGetInputMode(_window.Handle, Glfw.Cursor) == Glfw.CursorHidden ? CursorMode.Hidden : CursorMode.Normal;
         set { if (_window.Handle != 0) Glfw.glfwSetInputMode(_window.Handle, Glfw.Cursor, value == CursorMode.Hidden ? Glfw.CursorHidden : Glfw.CursorNormal); }
     }
 
@@ -163,8 +161,8 @@ internal sealed class GlfwGamepad : IGamepad
     public GlfwGamepad(int index)
     {
         Index = index;
-        for (int i = 0; i < _buttons.Length; i++) _buttons[i] = new Button((ButtonName)i, i, false);
-        for (int i = 0; i < _sticks.Length; i++) _sticks[i] = new Thumbstick(i, 0, 0);
+        for (int i = 0; i < _buttons.Length; i++) _buttons[i] = new Button((ButtonName)i, false);
+        for (int i = 0; i < _sticks.Length; i++) _sticks[i] = new Thumbstick(0, 0);
     }
 
     public int Index { get; }
@@ -179,18 +177,18 @@ internal sealed class GlfwGamepad : IGamepad
             && Glfw.glfwGetGamepadState(Index, out GlfwGamepadState s) != 0 && Fill(s);
         if (!IsConnected)
         {
-            for (int i = 0; i < _buttons.Length; i++) _buttons[i] = new Button((ButtonName)i, i, false);
-            for (int i = 0; i < _sticks.Length; i++) _sticks[i] = new Thumbstick(i, 0, 0);
+            for (int i = 0; i < _buttons.Length; i++) _buttons[i] = new Button((ButtonName)i, false);
+            for (int i = 0; i < _sticks.Length; i++) _sticks[i] = new Thumbstick(0, 0);
         }
         return IsConnected;
     }
 
     unsafe bool Fill(GlfwGamepadState s)
     {
-        for (int i = 0; i < _buttons.Length; i++) _buttons[i] = new Button((ButtonName)i, i, s.Buttons[i] != 0);
+        for (int i = 0; i < _buttons.Length; i++) _buttons[i] = new Button((ButtonName)i, s.Buttons[i] != 0);
         // GLFW axes: 0 left X, 1 left Y, 2 right X, 3 right Y (Y down positive).
-        _sticks[0] = new Thumbstick(0, s.Axes[0], s.Axes[1]);
-        _sticks[1] = new Thumbstick(1, s.Axes[2], s.Axes[3]);
+        _sticks[0] = new Thumbstick(s.Axes[0], s.Axes[1]);
+        _sticks[1] = new Thumbstick(s.Axes[2], s.Axes[3]);
         return true;
     }
 }

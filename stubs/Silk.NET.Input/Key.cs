@@ -33,16 +33,14 @@ public readonly struct ScrollWheel
 
 public readonly struct Button
 {
-    public Button(ButtonName name, int index, bool pressed) { Name = name; Index = index; Pressed = pressed; }
+    public Button(ButtonName name, bool pressed) { Name = name; Pressed = pressed; }
     public ButtonName Name { get; }
-    public int Index { get; }
     public bool Pressed { get; }
 }
 
 public readonly struct Thumbstick
 {
-    public Thumbstick(int index, float x, float y) { Index = index; X = x; Y = y; }
-    public int Index { get; }
+    public Thumbstick(float x, float y) { X = x; Y = y; }
     public float X { get; }
     public float Y { get; }
 }

@@ -11,9 +11,8 @@ public struct WindowOptions
     public Vector2D<int> Size;
     public string Title;
     public bool VSync;
-    public bool IsVisible;
 
-    public static WindowOptions Default => new() { Size = new Vector2D<int>(1280, 720), Title = "Silk.NET Window", VSync = true, IsVisible = true };
+    public static WindowOptions Default => new() { Size = new Vector2D<int>(1280, 720), Title = "Silk.NET Window", VSync = true };
 }
 
 public struct VideoMode
@@ -37,10 +36,7 @@ public interface IWindow : IGLContextSource, IDisposable
     bool IsClosing { get; set; }
     Vector2D<int> Size { get; }
     Vector2D<int> FramebufferSize { get; }
-    string Title { get; set; }
     bool VSync { get; set; }
-    double Time { get; }
-    nint Handle { get; }
     IMonitor? Monitor { get; }
 }
 
@@ -85,7 +81,6 @@ internal sealed class GlfwWindow : IWindow
         Glfw.glfwWindowHint(Glfw.ContextVersionMinor, 3);
         Glfw.glfwWindowHint(Glfw.OpenGLProfile, Glfw.OpenGLCoreProfile);
         Glfw.glfwWindowHint(Glfw.OpenGLForwardCompat, 1);
-        Glfw.glfwWindowHint(Glfw.Visible, _options.IsVisible ? 1 : 0);
         nint h = Glfw.glfwCreateWindow(Math.Max(1, _options.Size.X), Math.Max(1, _options.Size.Y), _options.Title ?? "", 0, 0);
         if (h == 0) throw new InvalidOperationException("glfwCreateWindow failed: " + Glfw.LastError());
         Handle = h;
@@ -129,19 +124,11 @@ internal sealed class GlfwWindow : IWindow
         }
     }
 
-    public string Title
-    {
-        get => _options.Title ?? "";
-        set { _options.Title = value; if (Handle != 0) Glfw.glfwSetWindowTitle(Handle, value ?? ""); }
-    }
-
     public bool VSync
     {
         get => _options.VSync;
         set { _options.VSync = value; if (Handle != 0 && _context!.IsCurrent) Glfw.glfwSwapInterval(value ? 1 : 0); }
     }
-
-    public double Time => Glfw.glfwGetTime();
 
     public IMonitor? Monitor
     {

@@ -1,3 +1,4 @@
+using System.Reflection;
 using StbImageSharp;
 using ZalriVel.Runtime.Assets;
 using ZalriVel.Runtime.Assets.Textures;
@@ -17,13 +18,15 @@ public class AssetPackTests
         Manager.Reload();
     }
 
-    private static SeenTexture Seen(ulong index, ulong clut)
+    private static SeenTexture Seen(ulong index, ulong clut) =>
+        new() { IndexHash = index, ClutHash = clut, W = 2, H = 1, Bpp = 4, Thumb = [255, 0, 0, 255, 0, 0, 255, 128] };
+
+    /// <summary>A PNG of the texture as the game drew it.</summary>
+    private static string Png(SeenTexture seen)
     {
-        var owner = new object();
-        TextureRegistry.Collect(owner, true);
-        TextureRegistry.Note(index, clut, 2, 1, 4, [255, 0, 0, 255, 0, 0, 255, 128]);
-        TextureRegistry.Collect(owner, false);
-        return TextureRegistry.Snapshot().Single(t => t.IndexHash == index && t.ClutHash == clut);
+        var png = Path.Combine(TestHost.NewFolder(), "original.png");
+        PackAuthoring.ExportOriginal(seen, png);
+        return png;
     }
 
     [Fact]
@@ -31,25 +34,17 @@ public class AssetPackTests
     {
         FreshPacks();
         var pack = PackAuthoring.Create("My Pack");
-        Assert.True(File.Exists(Path.Combine(pack.Path, PackManifest.FileName)));
         var generation = Manager.Generation;
         pack.Manifest.Author = "Ana";
-        PackAuthoring.Save(pack);
+        PackAuthoring.SetIcon(pack, Png(Seen(1, 1)));
         Assert.True(Manager.Generation > generation);
-        var icon = Path.Combine(TestHost.NewFolder(), "icon.png");
-        PackAuthoring.ExportOriginal(Seen(1, 1), icon);
-        PackAuthoring.SetIcon(Manager.Packs.Single(), icon);
-
-        pack = Manager.Packs.Single();
-        Assert.Equal(("My Pack", "Ana", true), (pack.DisplayName, pack.Manifest.Author, pack.Icon != null));
-        PackAuthoring.ExportZip(pack, Path.Combine(AssetReplacerManager.Folder, pack.Id + ".zip"));
+        PackAuthoring.ExportZip(Manager.Packs.Single(), Path.Combine(AssetReplacerManager.Folder, pack.Id + ".zip"));
         var zipped = Manager.Packs.Single(p => p.IsZip);
-        Assert.Equal(("My Pack", false, true), (zipped.DisplayName, zipped.Editable, zipped.Icon != null));
+        Assert.Equal(("My Pack", "Ana", false, true), (zipped.DisplayName, zipped.Manifest.Author, zipped.Editable, zipped.Icon != null));
 
         // The folder's name is still taken, so the unpacked one is numbered.
         var unpacked = PackAuthoring.Unpack(zipped, out var error);
-        Assert.Equal("", error);
-        Assert.Equal(("my-pack-2", "Ana", false), (unpacked!.Id, unpacked.Manifest.Author, File.Exists(zipped.Path)));
+        Assert.Equal(("", "my-pack-2", false), (error, unpacked!.Id, File.Exists(zipped.Path)));
         PackAuthoring.Delete(unpacked);
         PackAuthoring.Delete(Manager.Packs.Single());
         Assert.Empty(Manager.Packs);
@@ -60,8 +55,7 @@ public class AssetPackTests
     {
         FreshPacks();
         var seen = Seen(0xA, 0xB);
-        var png = Path.Combine(TestHost.NewFolder(), "original.png");
-        PackAuthoring.ExportOriginal(seen, png);
+        var png = Png(seen);
         Assert.Equal(seen.Thumb, ImageResult.FromMemory(File.ReadAllBytes(png), ColorComponents.RedGreenBlueAlpha).Data);
 
         var pack = PackAuthoring.Create("Textures");
@@ -82,36 +76,59 @@ public class AssetPackTests
     }
 
     [Fact]
-    public void TheRegistryNotesOnlyWhileCollectingAndHandsBackClearedTextures()
+    public void APackChangedByAnotherProgramIsReadAgain()
     {
-        TextureRegistry.Clear();
-        TextureRegistry.TakeOrphanTextures();
-        TextureRegistry.Note(5, 5, 1, 1, 16, [1, 2, 3, 4]);
-        Assert.Empty(TextureRegistry.Snapshot());
-        var seen = Seen(5, 5);
-        seen.GlTex = 42;
-        TextureRegistry.Clear();
-        Assert.Empty(TextureRegistry.Snapshot());
-        Assert.Equal([42u], TextureRegistry.TakeOrphanTextures());
+        FreshPacks();
+        Assert.Empty(Manager.Packs);
+        // A pack made elsewhere and moved in, as a file manager does.
+        var made = TestHost.NewFolder();
+        Directory.CreateDirectory(Path.Combine(made, "textures"));
+        File.WriteAllText(Path.Combine(made, PackManifest.FileName), """{"textures":[{"index":"a","file":"textures/a.png"}]}""");
+        File.Copy(Png(Seen(0xA, 0)), Path.Combine(made, "textures", "a.png"));
+        Directory.Move(made, Path.Combine(AssetReplacerManager.Folder, "moved"));
+        Assert.True(SpinWait.SpinUntil(() => Manager.ResolveTexture(0xA, 5) != null, 10000));
+
+        // An image saved over in place moves the generation on, so the editor drops its copy.
+        var generation = Manager.Generation;
+        File.Copy(Png(Seen(0xB, 0)), Path.Combine(AssetReplacerManager.Folder, "moved", "textures", "a.png"), true);
+        Assert.True(SpinWait.SpinUntil(() => Manager.Packs.Count == 1 && Manager.Generation > generation, 10000));
+    }
+
+    [Fact]
+    public void ReplacingATextureOrRemovingASoundDeletesTheFileOfEachEntryDropped()
+    {
+        FreshPacks();
+        var pack = PackAuthoring.Create("Orphans");
+        // Entries as another tool may write them: the texture under another name, the sample twice.
+        Directory.CreateDirectory(PackAuthoring.FullPath(pack, "sounds"));
+        Directory.CreateDirectory(PackAuthoring.FullPath(pack, "textures"));
+        foreach (var file in new[] { "textures/old.png", "sounds/a.wav", "sounds/b.wav" }) File.WriteAllText(PackAuthoring.FullPath(pack, file), "");
+        pack.Manifest.Textures.Add(new() { Index = "a", File = "textures/old.png" });
+        pack.Manifest.Sounds.AddRange([new() { Hash = "ff", File = "sounds/a.wav" }, new() { Hash = "00000000000000FF", File = "sounds/b.wav" }]);
+        PackAuthoring.Save(pack);
+
+        PackAuthoring.SetTexture(Manager.Packs.Single(), 0xA, 0, false, Png(Seen(0xA, 0)));
+        PackAuthoring.RemoveSound(Manager.Packs.Single(), PackContents.Read(Manager.Packs.Single()).Sounds[0]);
+        Assert.Equal([PackManifest.FileName, "textures/000000000000000a.png"],
+            Directory.GetFiles(pack.Path, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(pack.Path, f)).Order());
     }
 
     [SkippableFact]
-    public void TheEditorOpensEmptyThenDrawsANewPack()
+    public void TheEditorOpensEmptyThenHoldsANewPack()
     {
         TestHost.Start();
         FreshPacks();
         var editor = PanelManager.Get<AssetPackEditor>()!;
+        var held = typeof(AssetPackEditor).GetField("_packId", BindingFlags.NonPublic | BindingFlags.Instance)!;
         editor.IsOpen = true;
         TestHost.Frames(2);
+        Assert.Null(held.GetValue(editor));
         var popup = PopupManager.Get<NewPackPopup>()!;
         popup.Open();
         popup.Create("Drawn");
-        Seen(7, 7);
         TestHost.Frames(3);
         Assert.False(popup.IsOpen);
-        Assert.True(TextureRegistry.Enabled);
-        Assert.Equal("Drawn", Manager.Packs.Single().DisplayName);
+        Assert.Equal(Manager.Packs.Single().Id, held.GetValue(editor));
         editor.IsOpen = false;
-        Assert.False(TextureRegistry.Enabled);
     }
 }

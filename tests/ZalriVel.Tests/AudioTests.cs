@@ -41,10 +41,10 @@ public class AudioTests
     {
         TestHost.FreshSettings();
         var folder = TestHost.NewFolder();
-        var bin = new byte[4 * 2352];
-        // File 1: channel 0 mono at 37800 Hz, channel 1 stereo at 18900 Hz, channel 0 again with
-        // its end of file, then channel 0 past that end.
-        (byte Channel, byte Submode, byte Coding)[] sectors = [(0, 0x24, 0), (1, 0x24, 5), (0, 0xA4, 0), (0, 0x24, 0)];
+        var bin = new byte[3 * 2352];
+        // File 1: channel 0 mono at 37800 Hz with its end of file, channel 0 past that end, then
+        // channel 1 stereo at 18900 Hz.
+        (byte Channel, byte Submode, byte Coding)[] sectors = [(0, 0xA4, 0), (0, 0x24, 0), (1, 0x24, 5)];
         for (int s = 0; s < sectors.Length; s++)
         {
             var raw = bin.AsSpan(s * 2352, 2352);
@@ -63,7 +63,7 @@ public class AudioTests
         ZalriVel.Runtime.Runtime.CdPath = Path.Combine(folder, "disc.cue");
 
         var mono = XaExport.Decode(0, 1, 0, 900)!;
-        Assert.Equal((1, 37800, 2 * 18 * 224), (mono.Channels, mono.Rate, mono.Pcm.Length));
+        Assert.Equal((1, 37800, 18 * 224), (mono.Channels, mono.Rate, mono.Pcm.Length));
         Assert.Equal(new short[] { 1, 1, 2 }, new[] { mono.Pcm[0], mono.Pcm[27], mono.Pcm[28] });
         var stereo = XaExport.Decode(0, 1, 1, 900)!;
         Assert.Equal((2, 18900, 18 * 224), (stereo.Channels, stereo.Rate, stereo.Pcm.Length));

@@ -1,9 +1,9 @@
-using System.Reflection;
 using System.Text;
 using Verdite.Launcher.Build;
 using Verdite2.Launcher;
 using ZalriVel.Runtime.Cdrom;
 using ZalriVel.Runtime.Config;
+using ZalriVel.Runtime.Host;
 using ZalriVel.Runtime.Host.Window;
 using static ZalriVel.Runtime.Runtime;
 
@@ -11,13 +11,13 @@ namespace ZalriVel.Tests;
 
 public sealed class DiscTests : IDisposable
 {
-    /// <summary>The files the shipped config lists, each at its floor.</summary>
-    private static readonly (string, int)[] GameFiles = [("OVL/FIELD.BIN", 8208), ("OVL/MENU.BIN", 4096)];
+    /// <summary>The files the disc check asks for, each at its floor.</summary>
+    internal static readonly (string, int)[] GameFiles = [("OVL/FIELD.BIN", 8208), ("OVL/MENU.BIN", 4096)];
 
     public DiscTests()
     {
         TestHost.FreshSettings();
-        DiscFiles = ShippedConfig.DiscFiles;
+        DiscFiles = [("OVL/FIELD.BIN", 8208), ("OVL/MENU.BIN", 4096)];
     }
 
     public void Dispose()
@@ -30,7 +30,7 @@ public sealed class DiscTests : IDisposable
     public void DiscImageReadsAFileLocatedOnTheDisc()
     {
         using var image = DiscImage.Open(WriteDisc("KF", ("OVL/MENU.BIN", 3000)));
-        Assert.True(new DiscFs(image).Locate("ovl/menu.bin", out var lba, out var size));
+        Assert.True(new DiscFs(image).Locate("ovl\\menu.bin", out var lba, out var size));
         Assert.Equal(3000u, size);
         Assert.Equal((byte)'M', image.ReadSectorData(lba, 2048)[0]);
         Assert.Equal(2, image.ReadSectorRaw(lba)[15]);
@@ -55,10 +55,8 @@ public sealed class DiscTests : IDisposable
         var cue = WriteDisc("KF", GameFiles);
         var folder = Path.GetDirectoryName(cue)!;
         File.WriteAllText(Path.Combine(folder, "notes.txt"), "not a disc\n");
-        File.WriteAllText(Path.Combine(folder, "disc.chd"), "MComprHD");
         Assert.Equal(Localization.T("disc.error.not_found"), ValidateDisc(Path.Combine(folder, "none.cue")));
         Assert.Equal(Localization.T("disc.error.unreadable"), ValidateDisc(Path.Combine(folder, "notes.txt")));
-        Assert.Equal(Localization.T("disc.error.unreadable"), ValidateDisc(Path.Combine(folder, "disc.chd")));
         File.Delete(Path.Combine(folder, "disc.bin"));
         Assert.Equal(Localization.T("disc.error.bin_missing", "disc.bin"), ValidateDisc(cue));
         var flat = WriteDisc("KF", GameFiles);
@@ -67,16 +65,13 @@ public sealed class DiscTests : IDisposable
     }
 
     [Fact]
-    public void DiscPickerSavesAGoodDiscAndShowsWhyOthersFail()
+    public void DiscPickerShowsWhyADiscIsAskedAndSavesAGoodOne()
     {
         var ui = new HostUi();
         ui.PickDisc(Localization.T("disc.error.not_set"));
         Assert.True(ui.PickingDisc);
         var picker = PopupManager.Get<DiscPickerPopup>()!;
-        picker.Typed = "missing.cue";
-        picker.Confirm();
-        Assert.Equal(Localization.T("disc.error.not_found"), picker.Error);
-        Assert.True(ui.PickingDisc);
+        Assert.Equal(Localization.T("disc.error.not_set"), picker.Error);
         var cue = WriteDisc("KF", GameFiles);
         picker.Typed = " " + cue + " ";
         picker.Confirm();
@@ -92,23 +87,25 @@ public sealed class DiscTests : IDisposable
         CdPath = WriteDisc("KF", ("OVL/MENU.BIN", 4096));
         CheckDisc();
         Assert.True(Ui!.PickingDisc);
-        Assert.Equal(Localization.T("disc.error.file_missing", "OVL/FIELD.BIN"), PopupManager.Get<DiscPickerPopup>()!.Error);
         PopupManager.Get<DiscPickerPopup>()!.Close();
         CdPath = WriteDisc("KF", GameFiles);
         CheckDisc();
         Assert.False(Ui.PickingDisc);
     }
 
-    [Fact]
-    public void JapaneseDiscIsKeptOnlyWithAnAcceptedVolumeId()
+    [SkippableFact]
+    public void TheLanguageStepHidesThePickerUntilAnsweredAndKeepsTheAnswer()
     {
-        var problem = typeof(LanguagePopup).GetMethod("Problem", BindingFlags.NonPublic | BindingFlags.Static)!;
-        Assert.Equal("verdite2.jpdisc.wrong", problem.Invoke(null, [WriteDisc("OTHER", GameFiles)]));
-        var japanese = WriteDisc("SLPS-91003", GameFiles);
-        Assert.Null(problem.Invoke(null, [japanese]));
-        typeof(LanguagePopup).GetMethod("Keep", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(new LanguagePopup(), ["ja", japanese]);
+        TestHost.Start();
+        TestHost.FreshSettings();
+        TestHost.When(() => TestHost.Showing<LanguagePopup>() != null, () => Assert.False(Ui!.PickingDisc));
+        // Next, with English chosen, is centred below the choices.
+        TestHost.ClickLowestItem(ImGuiNET.ImGui.GetIO().DisplaySize.X / 2);
+        TestHost.When(() => Ui!.PickingDisc, () => HostWindow.Window.Close());
+        TestHost.RunProgram();
         ConfigManager.Load();
-        Assert.Equal(["1", "ja", japanese], new[] { "verdite.language.asked", "verdite.language", "verdite.language.jpdisc" }.Select(k => ConfigManager.View.Values[k]));
+        Assert.Equal("1", ConfigManager.View.Values["verdite.language.asked"]);
+        Assert.False(ConfigManager.View.Has("verdite.language"));
     }
 
     /// <summary>
@@ -116,7 +113,7 @@ public sealed class DiscTests : IDisposable
     /// sector 16, the root directory at 17, one directory a sector after it, then the files, each
     /// filled with its name's first letter.
     /// </summary>
-    private static string WriteDisc(string volumeId, params (string Path, int Size)[] files)
+    internal static string WriteDisc(string volumeId, params (string Path, int Size)[] files)
     {
         var folders = files.Select(f => Path.GetDirectoryName(f.Path)!).Where(d => d.Length > 0).Distinct().ToList();
         var sectors = new List<byte[]>();

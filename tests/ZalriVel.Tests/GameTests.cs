@@ -1,5 +1,6 @@
-using System.Runtime.CompilerServices;
-using ZalriVel.Runtime;
+using ImGuiNET;
+using Silk.NET.Input;
+using ZalriVel.Runtime.Config;
 using ZalriVel.Runtime.Host;
 using ZalriVel.Runtime.Host.Window;
 using ZalriVel.Runtime.Interrupts;
@@ -10,21 +11,6 @@ namespace ZalriVel.Tests;
 public class GameTests
 {
     const uint CurrentLevel = 0x80060ABC, NextLevel = 0x80060AC0, NoLevel = 0xFFFFFFFF;
-    static string _captures = "";
-
-    // The watches and the capture read their variables once, at their first use, so they are set
-    // before any test runs.
-    [ModuleInitializer]
-    internal static void SetVariables()
-    {
-        _captures = TestHost.NewFolder();
-        Environment.SetEnvironmentVariable("GT2_WATCH_ADDRESS", "801FFF00");
-        Environment.SetEnvironmentVariable("CRASH3_CAPTURE", _captures);
-        Environment.SetEnvironmentVariable("CRASH3_CAPTURE_AT", "0");
-        Environment.SetEnvironmentVariable("CRASH3_CAPTURE_BURST", "2");
-        Environment.SetEnvironmentVariable("MOVRING", "1");
-        Environment.SetEnvironmentVariable("STALL_STACK", "1");
-    }
 
     // The game side with its thread stopped, so only the test drives it.
     static IMemory QuietGame()
@@ -52,23 +38,28 @@ public class GameTests
     }
 
     [Fact]
-    public void ALevelIsRefusedOutsideAPlayableLevel()
+    public void ARequestIsDroppedWhenThePlayableLevelEndsBeforeTheVBlank()
     {
         var mem = QuietGame();
-        mem.WriteU32(CurrentLevel, 61);
+        mem.WriteU32(CurrentLevel, 11);
         mem.WriteU32(NextLevel, NoLevel);
-        Assert.False(DebugMode.Request(11));
+        Assert.True(DebugMode.Request(29));
+        mem.WriteU32(CurrentLevel, 61);
+        VBlank(mem);
+        Assert.Equal(NoLevel, mem.ReadU32(NextLevel));
+    }
+
+    static void VBlank(IMemory mem)
+    {
         InterruptController.Raise(Irq.VBlank);
         Irq.Poll(Runtime.Runtime.Cpu!, mem);
-        Assert.Equal(NoLevel, mem.ReadU32(NextLevel));
     }
 
     [Fact]
     public void MemoryMirrorsRamAndMapsTheBios()
     {
-        var bios = new byte[512 * 1024];
-        bios[0x10] = 0x3C;
-        var mem = new PSMemory(bios);
+        Runtime.Runtime.Bios[0x10] = 0x3C;
+        var mem = QuietGame();
         mem.WriteU32(0x00001000, 0x12345678);
         mem.WriteU8(0xA0001000, 0x99);
         Assert.Equal(0x12345699u, mem.ReadU32(0x80001000));
@@ -96,23 +87,13 @@ public class GameTests
     }
 
     [Fact]
-    public void APacketChainThatLoopsThrows()
-    {
-        using var chain = new GpuPacketChain(0x80010000);
-        chain.Visit(0x80010000);
-        chain.Visit(0x80010040);
-        var e = Assert.Throws<InvalidOperationException>(() => chain.Visit(0x00010000));
-        Assert.Contains("repeated=0x00010000", e.Message);
-    }
-
-    [Fact]
     public void AWriteFeedsTheMemoryWatch()
     {
-        var mem = QuietGame();
+        var mem = TestHost.Memory(TestHost.Switched("Memory.MemoryWatch", ("GT2_WATCH_ADDRESS", "801FFF00")));
         var error = Console.Error;
         var log = new StringWriter();
         Console.SetError(log);
-        try { mem.WriteU16(0xA01FFF02, 1); }
+        try { mem.WriteU16(0xA01FFF02u, (ushort)1); }
         finally { Console.SetError(error); }
         Assert.Contains("written (2 bytes at 0x001FFF02)", log.ToString());
     }
@@ -121,20 +102,57 @@ public class GameTests
     public void FramesAreCapturedToTheFolder()
     {
         TestHost.Start();
-        TestHost.Frames(2);
-        Assert.True(File.Exists(Path.Combine(_captures, "t0_0.bmp")));
-        Assert.True(File.Exists(Path.Combine(_captures, "t0_1.bmp")));
+        var folder = TestHost.NewFolder();
+        var capture = TestHost.Switched("Host.Window.DevCapture", ("CRASH3_CAPTURE", folder), ("CRASH3_CAPTURE_AT", "0"), ("CRASH3_CAPTURE_BURST", "2"));
+        TestHost.Frames(1);
+        var size = HostWindow.Window.FramebufferSize;
+        for (var i = 0; i < 2; i++, Thread.Sleep(10)) capture.GetMethod("AfterRender")!.Invoke(null, [HostWindow.Gl, size.X, size.Y]);
+        Assert.True(File.Exists(Path.Combine(folder, "t0_0.bmp")));
+        Assert.True(File.Exists(Path.Combine(folder, "t0_1.bmp")));
     }
 
     [SkippableFact]
-    public void TheDebugMenuAsksBeforeTurningDebugOn()
+    public void TheDebugMenuTurnsDebugOnOnceConfirmed()
     {
         TestHost.Start();
         var popup = PopupManager.Get<DebugModePopup>()!;
         popup.Open();
-        TestHost.Frames(2);
-        Assert.True(popup.IsOpen);
+        TestHost.Frames(1);
         Assert.False(DebugMode.Enabled);
-        popup.Close();
+        // Confirm is the left one of the two buttons centred together.
+        TestHost.ClickLowestItem(ImGui.GetIO().DisplaySize.X / 2 - 70);
+        TestHost.Played();
+        Assert.True(DebugMode.Enabled);
+        Assert.False(popup.IsOpen);
+        DebugMode.Enabled = false;
+    }
+
+    /// <summary>A keyboard holding one key, in place of the window's.</summary>
+    private sealed class Held(Key key) : IInputContext, IKeyboard
+    {
+        public IReadOnlyList<IKeyboard> Keyboards => [this];
+        public IReadOnlyList<IMouse> Mice => [];
+        public IReadOnlyList<IGamepad> Gamepads => [];
+        public bool IsKeyPressed(Key pressed) => pressed == key;
+        public event Action<IKeyboard, Key, int>? KeyDown { add { } remove { } }
+        public event Action<IKeyboard, Key, int>? KeyUp { add { } remove { } }
+        public event Action<IKeyboard, char>? KeyChar { add { } remove { } }
+        public void Dispose() { }
+    }
+
+    [SkippableFact]
+    public void ABoundKeyHeldDuringAFrameReadsLowInThePadAtTheNextVBlank()
+    {
+        TestHost.Start();
+        TestHost.FreshSettings();
+        ConfigManager.Game.Keys.Cross = "V";
+        var mem = QuietGame();
+        var input = typeof(HostWindow).GetProperty(nameof(HostWindow.Input))!;
+        var window = input.GetValue(null);
+        input.SetValue(null, new Held(Key.V));
+        try { TestHost.Frames(1); }
+        finally { input.SetValue(null, window); }
+        VBlank(mem);
+        Assert.Equal(0xFFFF & ~0x4000, Runtime.Runtime.PadState);
     }
 }

@@ -1,18 +1,13 @@
 using ImGuiNET;
+using Verdite2.Launcher;
 using ZalriVel.Runtime.Config;
+using ZalriVel.Runtime.Host;
 using ZalriVel.Runtime.Host.Window;
 
 namespace ZalriVel.Tests;
 
 public class HostTests
 {
-    private sealed class TestPopup : Popup
-    {
-        public int Drawn;
-        protected override string TitleKey => "notice.title";
-        protected override void DrawContent() => Drawn++;
-    }
-
     [SkippableFact]
     public void StartPumpsFramesAndShowsTheMenuBar()
     {
@@ -26,18 +21,38 @@ public class HostTests
     }
 
     [SkippableFact]
-    public void PopupManagerDrawsAnOpenPopupUntilItCloses()
+    public void ANoticeIsDrawnUntilEachMessageIsAnswered()
     {
         TestHost.Start();
-        var popup = new TestPopup();
-        PopupManager.Register(popup);
-        popup.Open();
-        TestHost.Frames(2);
-        Assert.Equal(2, popup.Drawn);
-        popup.Close();
         TestHost.Frames(1);
-        Assert.Equal(2, popup.Drawn);
+        var windows = ImGui.GetIO().MetricsRenderWindows;
+        Runtime.Runtime.Ui!.ShowNotice("one");
+        Runtime.Runtime.Ui.ShowNotice("two");
+        // A window that sizes itself shows from its second frame.
+        TestHost.Frames(2);
+        Assert.Equal(windows + 1, ImGui.GetIO().MetricsRenderWindows);
+        // OK sits at the left of the centred notice.
+        TestHost.ClickLowestItem(ImGui.GetIO().DisplaySize.X / 2 - 160);
+        TestHost.Played();
+        Assert.True(PopupManager.AnyOpen);
+        TestHost.ClickLowestItem(ImGui.GetIO().DisplaySize.X / 2 - 160);
+        TestHost.Played();
+        TestHost.Frames(1);
         Assert.False(PopupManager.AnyOpen);
+        Assert.Equal(windows, ImGui.GetIO().MetricsRenderWindows);
+    }
+
+    [SkippableFact]
+    public void ClosingTheWindowAtTheLanguageStepEndsTheProgram()
+    {
+        TestHost.Start();
+        TestHost.FreshSettings();
+        TestHost.When(() => TestHost.Showing<LanguagePopup>() != null, () => HostWindow.Window.Close());
+        TestHost.RunProgram();
+        using var log = new StreamReader(File.Open(SessionLog.Path!, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+        var lines = log.ReadToEnd().TrimEnd().Split('\n');
+        Assert.Equal("[Host] window closed", lines[^2]);
+        Assert.StartsWith("[present]", lines[^1]);
     }
 
     [Fact]

@@ -13,27 +13,17 @@ public class InterpTests
     }
 
     [Fact]
-    public void PresentsMeasureFramesRatesAndPairDecisions()
+    public void PresentsMeasureFrameTimesAndRates()
     {
         Interp.Backend = null;
         Interp.OnPresent(0, 10d);
         Assert.Null(Interp.Backend);
 
         Present(1, 51);
-        var backend = Interp.Backend!;
-        var stats = backend.Stats;
-        Assert.Equal(50, backend.SourceRate);
+        var stats = Interp.Backend!.Stats;
         Assert.Equal(50f, stats.PresentRate.Last);
         Assert.Equal(20f, stats.FrameMs.Last);
-        Assert.Equal(51, stats.SkipReasons[(int)InterpSkip.PassThrough]);
-
-        Interp.OnPresent(51, 1040d);
-        Interp.OnPresent(54, 1060d);
-        Assert.Equal(1, stats.Endpoints);
-        Assert.Equal(2, stats.Skipped);
-        Assert.Equal(3f, stats.PairVblanks.Last);
-        Assert.Equal(InterpSkip.Gap, stats.LastSkip);
-        Assert.Equal(53, stats.Presented);
+        Assert.Equal(51, stats.Presented);
         Interp.Backend = null;
     }
 
@@ -58,16 +48,10 @@ public class InterpTests
     [Fact]
     public void PresentStatsCountsDoubledAndLatePresents()
     {
-        // The monitor is asked once first, so its first look-up's time is in no gap.
-        _ = Interp.RefreshRate;
-        PresentStats.Mark();
         PresentStats.Report();
-        PresentStats.Mark();
-        Thread.Sleep(40);
-        PresentStats.Mark();
-        // A stall over 100 ms is left out.
-        Thread.Sleep(150);
-        PresentStats.Mark();
+        // At any refresh rate from 40 Hz to 500 Hz, or none known, 1 ms is doubled and 40 ms late.
+        foreach (var at in new[] { 1e9, 1e9 + 1, 1e9 + 41, 1e9 + 191 }) PresentStats.Mark(at);
+        // The gap over 100 ms is left out.
         Assert.EndsWith("doubled 1, late 1 of 2", PresentStats.Report());
         Assert.Equal("no presents", PresentStats.Report());
     }

@@ -53,15 +53,15 @@ public class InterruptWatchTests
     [Fact]
     public void RingWritesAreCountedPerWindowAndResumeValuesTallied()
     {
-        var mem = NewMemory();
-        RingWatch.Rearm();
-        mem.WriteU32(0x8002472C, 1);
-        mem.WriteU16(0xA002482C, 1);
-        mem.WriteU8(0x0003E72B, 1);
-        mem.WriteU32(0x8001DD2C, 0x1234);
-        mem.WriteU32(0xA001DD2C, 0x1234);
-        mem.WriteU16(0x8001DD2C, 7);
-        Assert.Equal("ring writes: base-window=1 end-window=1 | resumeSlot values: 0x01234x2", RingWatch.Line());
+        var ring = TestHost.Switched("Diagnostics.RingWatch", ("MOVRING", "1"));
+        var mem = TestHost.Memory(ring);
+        mem.WriteU32(0x8002472Cu, 1u);
+        mem.WriteU16(0xA002482Cu, (ushort)1);
+        mem.WriteU8(0x0003E72Bu, (byte)1);
+        mem.WriteU32(0x8001DD2Cu, 0x1234u);
+        mem.WriteU32(0xA001DD2Cu, 0x1234u);
+        mem.WriteU16(0x8001DD2Cu, (ushort)7);
+        Assert.Equal("ring writes: base-window=1 end-window=1 | resumeSlot values: 0x01234x2", ring.GetMethod("Line")!.Invoke(null, null));
     }
 
     [Fact]
@@ -87,14 +87,15 @@ public class InterruptWatchTests
     [Fact]
     public void TheTransferWatchMeasuresTheShortfallOfOneTransfer()
     {
-        var mem = NewMemory();
-        mem.WriteU32(0x8009C474, 0xFFFFFFFF);
-        mem.WriteU32(0x8009C474, 0);
-        mem.WriteU32(0x8009C474, 5);
-        mem.WriteU8(0xA009C474, 4);
-        mem.WriteU16(0x0009C476, 0);
-        mem.WriteU32(0x8009C474, 3);
-        mem.WriteU32(0x8009C478, 9);
+        var watch = TestHost.Switched("Diagnostics.XferWatch", ("STALL_STACK", "1"));
+        var mem = TestHost.Memory(watch);
+        mem.WriteU32(0x8009C474u, 0xFFFFFFFFu);
+        mem.WriteU32(0x8009C474u, 0u);
+        mem.WriteU32(0x8009C474u, 5u);
+        mem.WriteU8(0xA009C474u, (byte)4);
+        mem.WriteU16(0x0009C476u, (ushort)0);
+        mem.WriteU32(0x8009C474u, 3u);
+        mem.WriteU32(0x8009C478u, 9u);
         Assert.Equal(string.Join("\n",
             "addr=0x0009C474 armed=5 decrementsSinceArm=2 shortfall=3 | arms=2 totalDecrements=2 oddWrites=1",
             "  last 5 transitions, oldest first:",
@@ -102,6 +103,6 @@ public class InterruptWatchTests
             "    #2 FFFFFFFF -> 00000000  odd",
             "    #3 00000000 -> 00000005  *** ARM ***",
             "    #4 00000005 -> 00000004  dec",
-            "    #5 00000004 -> 00000003  dec"), XferWatch.Report());
+            "    #5 00000004 -> 00000003  dec"), watch.GetMethod("Report")!.Invoke(null, null));
     }
 }

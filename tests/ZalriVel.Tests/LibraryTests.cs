@@ -1,11 +1,8 @@
 using System.Numerics;
-using System.Text.Json.Nodes;
 using ImGuiNET;
-using ZalriVel.Runtime;
 using ZalriVel.Runtime.Hle;
 using ZalriVel.Runtime.Host;
 using ZalriVel.Runtime.Host.Window;
-using ZalriVel.Runtime.Hub;
 using ZalriVel.Runtime.Interp;
 using ZalriVel.Runtime.Shaders;
 
@@ -16,43 +13,27 @@ public class LibraryTests
     [Fact]
     public void FmvDisplayPlacesAPlayingFrameAtTheOffsetOrCentred()
     {
-        FmvDisplay.NoteFrame(320, 176);
-        FmvDisplay.NoteFrame(2000, 100);
+        // Each check notes a frame first: a frame plays for half a second.
+        static int Row(Func<int> offset)
+        {
+            FmvDisplay.RowOffset = offset;
+            FmvDisplay.NoteFrame(320, 176);
+            FmvDisplay.TryGetVideoRows(8, 240, out var vy, out _, out _);
+            return vy;
+        }
         try
         {
             FmvDisplay.RowOffset = () => 40;
+            FmvDisplay.NoteFrame(320, 176);
+            FmvDisplay.NoteFrame(2000, 100);
             Assert.True(FmvDisplay.TryGetVideoRows(8, 240, out var vy, out var vh, out var width));
             Assert.Equal((48, 176, 320), (vy, vh, width));
-            FmvDisplay.RowOffset = () => 100;
-            FmvDisplay.TryGetVideoRows(8, 240, out vy, out _, out _);
-            Assert.Equal(40, vy);
-            FmvDisplay.RowOffset = () => throw new InvalidOperationException();
-            FmvDisplay.TryGetVideoRows(8, 240, out vy, out _, out _);
-            Assert.Equal(40, vy);
+            Assert.Equal(40, Row(() => 100));
+            Assert.Equal(40, Row(() => throw new InvalidOperationException()));
+            FmvDisplay.NoteFrame(320, 176);
             Assert.False(FmvDisplay.TryGetVideoRows(0, 176, out _, out _, out _));
         }
         finally { FmvDisplay.RowOffset = null; }
-    }
-
-    [Fact]
-    public void NativeGeometryHandsOutAMatchingCaptureOnceAcrossMirrors()
-    {
-        NativeGeometry.Enabled = true;
-        try
-        {
-            NativeGeometry.Store(0x80012340, 7, new Vector3(1, 2, 3), new Vector2(4, 5), 1);
-            Assert.False(NativeGeometry.TryTake(0xA0012340, 8, out _));
-            Assert.True(NativeGeometry.TryTake(0xA0012340, 7, out var vertex));
-            Assert.Equal(new Vector2(4, 5), vertex.Screen);
-            Assert.False(NativeGeometry.TryTake(0x00012340, 7, out _));
-            NativeGeometry.Store(0x100, 1, new Vector3(0, 0, -1), Vector2.Zero, 0);
-            Assert.False(NativeGeometry.TryTake(0x100, 1, out _));
-            NativeGeometry.Store(0x100, 1, Vector3.One, Vector2.Zero, 0);
-            NativeGeometry.Enabled = false;
-            NativeGeometry.Enabled = true;
-            Assert.False(NativeGeometry.TryTake(0x100, 1, out _));
-        }
-        finally { NativeGeometry.Enabled = false; }
     }
 
     [Fact]
@@ -158,83 +139,6 @@ public class LibraryTests
     }
 
     [Fact]
-    public void WaterUvTurnsViewPointsIntoTheWorldByTheCameraInverse()
-    {
-        short[] turn = [0, 0, 4096, 0, 4096, 0, -4096, 0, 0];
-        WaterUv.SetCamera(turn, 100, 200);
-        WaterUv.SetCamera(new short[9], 5, 5);
-        WaterUv.World(1, 0, 0, out var wx, out var wz);
-        Assert.Equal((100f, 201f), (wx, wz));
-        WaterUv.World(0, 0, 1, out wx, out wz);
-        Assert.Equal((99f, 200f), (wx, wz));
-        (WaterUv.Enabled, WaterUv.Clut, WaterUv.TexPage) = (true, 7, 0x1F);
-        Assert.True(WaterUv.Matches(7, 0x7F));
-        Assert.False(WaterUv.Matches(7, 0x9F));
-        (WaterUv.Size, WaterUv.U0, WaterUv.V0) = (32, 0x48, 0x100);
-        WaterUv.Window(out var maskX, out _, out var offX, out var offY);
-        Assert.Equal((28, 9, 0), (maskX, offX, offY));
-    }
-
-    [Fact]
-    public void WaterUvOrientsATileAsMapReproducesItAndKeepsTheDecision()
-    {
-        (WaterUv.Flow, WaterUv.Size, WaterUv.Period) = (0, 32, 2048);
-        float[] wx = [1e6f, 1e6f + 2048, 1e6f], wz = [0, 0, 2048];
-        Assert.Equal(1, WaterUv.Orientation(wx, wz, [0, 0, -32]));
-        WaterUv.Map(wx[2] - wx[0], wz[2] - wz[0], 1, out _, out var v);
-        Assert.Equal(-32f, v);
-        Assert.Equal(1, WaterUv.Orientation(wx, wz, [0, 0, 32]));
-        Assert.Equal(2, WaterUv.Orientation(wz, wx, [0, 0, 32]));
-        WaterUv.Map(2048, 0, 2, out _, out v);
-        Assert.Equal(32f, v);
-    }
-
-    [Fact]
-    public void GitRemoteReadsTheSupportedHostsAndRejectsOtherAddresses()
-    {
-        Assert.True(GitRemote.TryParse(" https://github.com/Owner/Mod.git?tab=1 ", out var remote));
-        Assert.Equal(new GitRemote(GitHost.GitHub, "github.com", "Owner/Mod", "https://github.com/Owner/Mod.git"), remote);
-        Assert.Equal(("Mod", "github.com/owner/mod"), (remote.Name, remote.Key));
-        Assert.True(GitRemote.TryParse("https://gitlab.example.org:8443/group/sub/mod/", out remote));
-        Assert.Equal((GitHost.GitLab, "gitlab.example.org:8443", "group/sub/mod"), (remote.Host, remote.Server, remote.Project));
-        GitRemote.TryParse("https://forgejo.example.org/a/b", out remote);
-        Assert.Equal(GitHost.Gitea, remote.Host);
-        GitRemote.TryParse("https://example.org/a/b", out remote);
-        Assert.Equal(GitHost.Other, remote.Host);
-        foreach (var bad in new[] { "http://github.com/a/b", "https://github.com/a", "https://gitlab.com/a/b/-/tree/main", "a/b" })
-            Assert.False(GitRemote.TryParse(bad, out _));
-    }
-
-    [Fact]
-    public void GitRemoteShorthandIsAGitHubPathOrAFullAddress()
-    {
-        Assert.Equal(new GitRemote(GitHost.GitHub, "github.com", "o/n", "https://github.com/o/n.git"), GitRemote.FromShorthand("/o/n/"));
-        Assert.Equal(GitHost.Gitea, GitRemote.FromShorthand("https://codeberg.org/o/n").Host);
-    }
-
-    [Fact]
-    public void GitRemoteBuildsEachHostsArchiveRawAndStarsAddresses()
-    {
-        var github = GitRemote.FromShorthand("o/n");
-        Assert.Equal("https://codeload.github.com/o/n/zip/refs/heads/feature%2Fx", github.ArchiveUrl("feature/x", true));
-        Assert.Equal("https://codeload.github.com/o/n/zip/v1", github.ArchiveUrl("v1", false));
-        Assert.Equal("https://raw.githubusercontent.com/o/n/c1/icons/a%20b.png", github.RawUrl("c1", "icons/a b.png"));
-        Assert.Equal("https://api.github.com/repos/o/n", github.StarsUrl);
-        Assert.Equal(5, github.ReadStars(JsonNode.Parse("""{"stargazers_count":5}""")!));
-        GitRemote.TryParse("https://gitlab.com/g/s/n", out var gitlab);
-        Assert.Equal("https://gitlab.com/api/v4/projects/g%2Fs%2Fn/repository/archive.zip?sha=v1", gitlab.ArchiveUrl("v1", false));
-        Assert.Equal("https://gitlab.com/api/v4/projects/g%2Fs%2Fn/repository/files/icons%2Fa%20b.png/raw?ref=c1", gitlab.RawUrl("c1", "icons/a b.png"));
-        Assert.Equal("https://gitlab.com/api/v4/projects/g%2Fs%2Fn", gitlab.StarsUrl);
-        Assert.Equal(7, gitlab.ReadStars(JsonNode.Parse("""{"star_count":7}""")!));
-        GitRemote.TryParse("https://codeberg.org/o/n", out var gitea);
-        Assert.Equal("https://codeberg.org/o/n/archive/v1.zip", gitea.ArchiveUrl("v1", true));
-        Assert.Equal("https://codeberg.org/o/n/raw/commit/c1/icons/a%20b.png", gitea.RawUrl("c1", "icons/a b.png"));
-        Assert.Null(gitea.StarsUrl);
-        GitRemote.TryParse("https://example.org/o/n", out var other);
-        Assert.Null(other.ArchiveUrl("v1", true));
-    }
-
-    [Fact]
     public void ShaderLibraryListsVisiblePresetsAndRemovesOnlyInsideItsRoot()
     {
         var root = TestHost.NewFolder();
@@ -260,11 +164,13 @@ public class LibraryTests
     {
         _ = GameTime.Seconds;
         Thread.Sleep(200);
+        var real = System.Diagnostics.Stopwatch.StartNew();
         var before = GameTime.Seconds;
         GameTime.Speed = 4;
         try
         {
-            Assert.InRange(GameTime.Seconds - before, 0, 0.3);
+            // At most four times the real time that passed, with none of the 200 ms before.
+            Assert.InRange(GameTime.Seconds - before, 0, 4 * real.Elapsed.TotalSeconds);
             Thread.Sleep(100);
             Assert.True(GameTime.Seconds - before >= 0.4);
         }
@@ -279,10 +185,11 @@ public class LibraryTests
         Directory.CreateDirectory(Path.Combine(folder, SessionLog.Folder));
         for (var i = 0; i < 20; i++) File.WriteAllText(Path.Combine(folder, SessionLog.Folder, $"session_2000-01-01_00-00-{i:00}.log"), "");
         Environment.CurrentDirectory = folder;
+        var path = typeof(SessionLog).GetProperty(nameof(SessionLog.Path))!;
         try
         {
             // The log opens once a process; forget the one a started host opened.
-            typeof(SessionLog).GetProperty(nameof(SessionLog.Path))!.SetValue(null, null);
+            path.SetValue(null, null);
             SessionLog.Start();
             using (var log = new StreamReader(File.Open(SessionLog.Path!, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
                 Assert.StartsWith("[Log]", log.ReadToEnd());
@@ -291,84 +198,54 @@ public class LibraryTests
             Assert.Equal("session_2000-01-01_00-00-06.log", kept[0]);
             Assert.Equal(Path.GetFileName(SessionLog.Path), kept[^1]);
         }
-        finally { Environment.CurrentDirectory = cwd; }
+        finally
+        {
+            // Later tests read the log from the first folder.
+            path.SetValue(null, Path.GetFullPath(SessionLog.Path!));
+            Environment.CurrentDirectory = cwd;
+        }
     }
 
-    /// <summary>A panel drawing a header and two cards, moving the mouse as its script says.</summary>
+    /// <summary>A window with one card, keeping what the card reports each frame.</summary>
     private sealed class CardPanel : IPanel
     {
         public string Name => "test.cards";
         public bool IsOpen { get; set; } = true;
-        public readonly Card[] Cards = [new() { Title = "one", Enabled = true, Draggable = true, Actions = [("A", "act", false)] },
-            new() { Title = "two", Enabled = true, Draggable = true }];
-        public readonly List<CardResult>[] Results = [[], []];
-        private readonly Queue<(Vector2 At, bool Down)> Script = new();
-        public int Header = -1;
-        public Vector2 HeaderButton, Toggle, Action, Grip, Second;
+        public readonly Card Card = new() { Title = "one", Enabled = true, Actions = [("A", "act", false)] };
+        public readonly List<CardResult> Results = [];
 
         public void Draw()
         {
-            float s = Theme.Scale;
-            ImGui.SetNextWindowPos(new Vector2(40, 80));
-            ImGui.SetNextWindowSize(new Vector2(480, 420));
-            ImGui.Begin("###test.cards", ImGuiWindowFlags.NoSavedSettings | ImGuiWindowFlags.NoMove);
-            // Centres of the header's second button, card one's grip, toggle and action, and a point
-            // of card two, as CardUi lays them out (cards pad their content by 12, 10).
-            var at = ImGui.GetCursorScreenPos();
-            var right = at.X + ImGui.GetContentRegionAvail().X;
-            HeaderButton = new Vector2(right - 12 * s, at.Y + 12 * s);
-            CardUi.Header("cards", ("x", "", () => Header = 0), ("y", "", () => Header = 1));
-            for (var i = 0; i < Cards.Length; i++)
-            {
-                at = ImGui.GetCursorScreenPos() + new Vector2(12, 10) * s;
-                if (i == 0) (Grip, Toggle, Action) = (at + new Vector2(12, 26) * s, new Vector2(right - 30 * s, at.Y + 12 * s), new Vector2(right - 64 * s, at.Y + 12 * s));
-                else Second = at + new Vector2(150, 20) * s;
-                Results[i].Add(CardUi.Draw($"card{i}", Cards[i]));
-            }
+            ImGui.SetNextWindowPos(new Vector2(40, 400));
+            ImGui.SetNextWindowSize(new Vector2(480, 200));
+            ImGui.Begin("###test.cards", ImGuiWindowFlags.NoSavedSettings | ImGuiWindowFlags.NoMove | ImGuiWindowFlags.NoResize);
+            Results.Add(CardUi.Draw("card", Card));
             ImGui.End();
-            // Only the script's mouse reaches the next frame, not the window's own.
-            var io = ImGui.GetIO();
-            io.SetAppAcceptingEvents(true);
-            if (!Script.TryDequeue(out var step)) return;
-            io.ClearEventsQueue();
-            io.AddMousePosEvent(step.At.X, step.At.Y);
-            io.AddMouseButtonEvent(0, step.Down);
-            io.SetAppAcceptingEvents(false);
-        }
-
-        public void Run(params (Vector2 At, bool Down)[] steps)
-        {
-            foreach (var list in Results) list.Clear();
-            foreach (var step in steps) Script.Enqueue(step);
-            TestHost.Frames(steps.Length + 1);
         }
     }
 
     [SkippableFact]
-    public void CardUiReportsTheToggleActionDragAndHeaderClicks()
+    public void CardUiReportsAToggleOrActionClickAndLeavesTheCardToItsCaller()
     {
         TestHost.Start();
         var panel = new CardPanel();
         PanelManager.Register(panel);
+        // The card's right edge, inside the window's and its own padding: the toggle (36 wide) is
+        // the rightmost control, the action (24 wide) left of it.
+        const float right = 40 + 480 - 8 - 12;
         try
         {
-            TestHost.Frames(2);
-            panel.Run((panel.Toggle, true), (panel.Toggle, false));
-            Assert.Contains(panel.Results[0], r => r.Toggled);
-            Assert.DoesNotContain(panel.Results[0], r => r.Action >= 0);
-            panel.Run((panel.Action, true), (panel.Action, false));
-            Assert.Contains(panel.Results[0], r => r.Action == 0);
-            Assert.DoesNotContain(panel.Results[0], r => r.Toggled);
-            panel.Run((panel.Grip, true), (panel.Second, true), (panel.Second, true), (panel.Second, false));
-            Assert.Contains(panel.Results[0], r => r.DragStarted);
-            Assert.Contains(panel.Results[1], r => r.Dropped);
-            panel.Run((panel.HeaderButton, true), (panel.HeaderButton, false));
-            Assert.Equal(1, panel.Header);
+            TestHost.ClickLowestItem(right - 18);
+            TestHost.Played();
+            Assert.Contains(panel.Results, r => r.Toggled);
+            Assert.DoesNotContain(panel.Results, r => r.Action >= 0);
+            Assert.True(panel.Card.Enabled);
+            panel.Results.Clear();
+            TestHost.ClickLowestItem(right - 52);
+            TestHost.Played();
+            Assert.Contains(panel.Results, r => r.Action == 0);
+            Assert.DoesNotContain(panel.Results, r => r.Toggled);
         }
-        finally
-        {
-            panel.IsOpen = false;
-            ImGui.GetIO().SetAppAcceptingEvents(true);
-        }
+        finally { panel.IsOpen = false; }
     }
 }

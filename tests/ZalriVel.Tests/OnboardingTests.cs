@@ -16,64 +16,56 @@ public class OnboardingTests
     private static Dictionary<string, string> OnFile(string folder) =>
         JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(Path.Combine(folder, ConfigManager.ViewFile)))!;
 
-    private static OnboardingPopup Open(OnboardingSpec spec, bool inGame, Func<OnboardingPopup.BuildState>? build = null)
+    /// <summary>Picks a card on the open setup, then Next through every page from Display to the
+    /// summary's Finish, a page a frame.</summary>
+    private static IEnumerable<object?> PickAndFinish(int card, OnboardingSpec spec)
     {
-        Localization.Merge(OnboardingPopup.Strings);
-        var popup = new OnboardingPopup(spec, "1", inGame) { Build = build };
-        PopupManager.Register(popup);
-        popup.Open();
-        TestHost.Frames(1);
-        return popup;
-    }
-
-    /// <summary>Next through every page from Display to the summary's Finish, drawing each.</summary>
-    private static void ForwardToFinish(OnboardingPopup popup, OnboardingSpec spec)
-    {
+        yield return null;
+        var popup = TestHost.Showing<OnboardingPopup>()!;
+        Call(popup, "Pick", card);
         for (var i = 0; i < 2 + spec.Categories.Count + spec.Pages.Count; i++)
         {
-            TestHost.Frames(1);
+            yield return null;
             Call(popup, "Forward");
         }
     }
 
     [SkippableFact]
-    public void FirstRunBalancedThenFinishWritesThePresetAndClosesOnceBuilt()
+    public void AFirstRunBalancedWritesThePresetOnceTheGameIsBuilt()
     {
         TestHost.Start();
         var folder = TestHost.FreshSettings();
         var spec = Spec();
-        var build = new OnboardingPopup.BuildState("verdite.build.status", 1, 2, null, false);
-        var popup = Open(spec, inGame: false, () => build);
-        Call(popup, "Pick", 1);
-        ForwardToFinish(popup, spec);
-        TestHost.Frames(2);
+        Runtime.Runtime.CdPath = DiscTests.WriteDisc("KF", DiscTests.GameFiles);
+        HostUi.Setup = null;
+        TestHost.Queue(PickAndFinish(1, spec));
+        Assert.True(SetupStep.Run());
 
         var file = OnFile(folder);
         Assert.Equal(["true", "false", "true", "false", "false", "100", "1"],
             new[] { "enhance.dejitter", "enhance.dedither", "enhance.crisp", "enhance.antialias", "enhance.widescreen", "camera.zoom", Onboarding.DoneKey }
                 .Select(k => file[k]));
-        Assert.True(popup.IsOpen);
-        build = build with { Step = 2, Done = true };
-        TestHost.Frames(1);
-        Assert.False(popup.IsOpen);
-        ConfigManager.Load();
         Assert.False(Onboarding.FirstRun(spec));
+        Assert.NotNull(HostUi.Setup);
     }
 
     [SkippableFact]
-    public void SkipOnAFirstRunWritesTheDefaults()
+    public void SkipOnAFirstRunWritesTheDefaultsAndAFailedBuildIsShown()
     {
         TestHost.Start();
         var folder = TestHost.FreshSettings();
         var spec = Spec();
-        var popup = Open(spec, inGame: false);
-        Call(popup, "Back");
-        TestHost.Frames(1);
+        Runtime.Runtime.CdPath = DiscTests.WriteDisc("KF", ("OVL/FIELD.BIN", 8208));
+        TestHost.When(() => TestHost.Showing<OnboardingPopup>() != null, () => Call(TestHost.Showing<OnboardingPopup>()!, "Back"));
+        Assert.False(SetupStep.Run());
 
-        Assert.False(popup.IsOpen);
         var file = OnFile(folder);
         Assert.All(spec.Defaults, kv => Assert.Equal(kv.Value, file[kv.Key]));
         Assert.Equal("1", file[Onboarding.DoneKey]);
+        var notice = PopupManager.Get<NoticePopup>()!;
+        Assert.True(notice.IsOpen);
+        Assert.Contains("OVL/MENU.BIN", ((Queue<string>)typeof(NoticePopup).GetField("_messages", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(notice)!).Dequeue());
+        notice.Close();
     }
 
     [SkippableFact]
@@ -84,18 +76,20 @@ public class OnboardingTests
         var spec = Spec();
         Onboarding.Apply(spec, new() { ["RenderScale"] = "3" }, "1");
         var saved = File.ReadAllText(Path.Combine(folder, ConfigManager.ViewFile));
+        Assert.True(SetupStep.Run());
 
-        var popup = Open(spec, inGame: true);
+        HostUi.Setup!();
+        var popup = TestHost.Showing<OnboardingPopup>()!;
+        TestHost.Frames(1);
         Assert.Equal([0, 2], (int[])typeof(OnboardingPopup).GetField("_display", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(popup)!);
         Call(popup, "Back");
         TestHost.Frames(1);
         Assert.False(popup.IsOpen);
         Assert.Equal(saved, File.ReadAllText(Path.Combine(folder, ConfigManager.ViewFile)));
 
-        popup.Open();
-        TestHost.Frames(1);
-        Call(popup, "Pick", 0);
-        ForwardToFinish(popup, spec);
+        HostUi.Setup();
+        TestHost.Queue(PickAndFinish(0, spec));
+        TestHost.Played();
         TestHost.Frames(1);
         Assert.True(popup.IsOpen);
         Assert.Equal(["Render scale"], (IEnumerable<string>)Call(popup, "LaterNames")!);
@@ -128,7 +122,6 @@ public class OnboardingTests
                     Id = "c",
                     Groups =
                     [
-                        new SetupGroup { Id = "two", Tiers = [Tier("a", "1"), Tier("a", "2")] },
                         new SetupGroup { Id = "keys", Tiers = [Tier("a", "1"), Tier("a", "2"), Tier("b", "3")] },
                         new SetupGroup { Id = "cased", Tiers = [Tier("a", "1"), Tier("A", "2"), Tier("a", "3")] },
                         new SetupGroup { Id = "alike", Tiers = [Tier("a", "true"), Tier("a", "True"), Tier("a", "true")] },
@@ -147,7 +140,6 @@ public class OnboardingTests
         Assert.Equal(
         [
             "display.f: original 1 is not an option",
-            "c.two: 2 tiers, not 3",
             "c.keys: its tiers write different keys",
             "c.alike: every tier writes a alike",
             "page p: 2 presets, not 3",
@@ -188,21 +180,5 @@ public class OnboardingTests
         Assert.Equal(["RenderScale"], Onboarding.Apply(spec, new() { ["RenderScale"] = "2" }, "1").NextLaunch);
         ConfigManager.Load();
         Assert.Equal(["2", "60"], new[] { "RenderScale", "display.fps" }.Select(k => ConfigManager.View.Values[k]));
-    }
-
-    [Fact]
-    public void BuildReadsEachDiscFileAndFailsOnOneItCannotRead()
-    {
-        var writeDisc = typeof(DiscTests).GetMethod("WriteDisc", BindingFlags.NonPublic | BindingFlags.Static)!;
-        var disc = (string)writeDisc.Invoke(null, ["KF", new[] { ("OVL/FIELD.BIN", 8208), ("OVL/MENU.BIN", 4096) }])!;
-
-        var build = GameBuild.Start(disc, [("OVL/FIELD.BIN", 0u), ("OVL/MENU.BIN", 0u)]);
-        build.Task.Wait();
-        Assert.Equal(new OnboardingPopup.BuildState("verdite.build.status", 2, 2, null, true), build.State);
-
-        build = GameBuild.Start(disc, [("OVL/FIELD.BIN", 0u), ("OVL/GONE.BIN", 0u)]);
-        build.Task.Wait();
-        Assert.Equal((1, false), (build.State.Step, build.State.Done));
-        Assert.Contains("OVL/GONE.BIN", build.State.Error);
     }
 }

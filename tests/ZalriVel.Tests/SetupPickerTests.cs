@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Text;
 using Silk.NET.Input;
 using ZalriVel.Runtime.Bios;
 using ZalriVel.Runtime.Config;
@@ -12,8 +13,12 @@ public class SetupPickerTests
     private static object? Call(object target, string method, params object[] args)
         => target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(target, args);
 
+    /// <summary>Types over the picker's field as ImGui does: the text, a zero, the old bytes after.</summary>
+    private static void Retype(object picker, string text) =>
+        Encoding.UTF8.GetBytes(text + "\0").CopyTo((byte[])picker.GetType().GetField("_pathBuf", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(picker)!, 0);
+
     [SkippableFact]
-    public void BiosPickerSavesAnExistingFileOfAnySizeAndRefusesAMissingOne()
+    public void BiosPickerRefusesAMissingFileThenSavesOneRetypedShorter()
     {
         TestHost.Start();
         TestHost.FreshSettings();
@@ -28,8 +33,7 @@ public class SetupPickerTests
         ConfigManager.Load();
         Assert.Null(ConfigManager.Game.BiosPath);
 
-        ConfigManager.Game.BiosPath = file;
-        picker.Show();
+        Retype(picker, file);
         Call(picker, "TryConfirm");
         ConfigManager.Load();
         Assert.Equal(file, ConfigManager.Game.BiosPath);
@@ -37,7 +41,7 @@ public class SetupPickerTests
     }
 
     [SkippableFact]
-    public void SavePickerWriteTestsTheFolderBeforeSavingIt()
+    public void SavePickerWriteTestsTheFolderThenSavesOneRetypedShorter()
     {
         TestHost.Start();
         TestHost.FreshSettings();
@@ -45,16 +49,15 @@ public class SetupPickerTests
         File.WriteAllText(blocker, "");
         var picker = new SavePickerPopup();
 
-        ConfigManager.Game.SavePath = Path.Combine(blocker, "saves");
+        ConfigManager.Game.SavePath = Path.Combine(blocker, "a-longer-name");
         picker.ShowForSetup();
         Call(picker, "TryConfirm");
         Assert.True(picker.IsOpen);
         ConfigManager.Load();
         Assert.Null(ConfigManager.Game.SavePath);
 
-        var folder = Path.Combine(TestHost.NewFolder(), "new", "saves");
-        ConfigManager.Game.SavePath = folder;
-        picker.ShowForSetup();
+        var folder = Path.Combine(TestHost.NewFolder(), "saves");
+        Retype(picker, folder);
         Call(picker, "TryConfirm");
         Assert.False(picker.IsOpen);
         Assert.True(Directory.Exists(folder));
@@ -94,6 +97,8 @@ public class SetupPickerTests
         var settings = new SettingsPopup();
         settings.Open();
         settings.Listen("Cross");
+        // A key the window cannot name is no answer.
+        settings.OnKey(Key.Unknown);
         settings.OnKey(Key.V);
         settings.Listen("Square");
         settings.OnKey(Key.Escape);

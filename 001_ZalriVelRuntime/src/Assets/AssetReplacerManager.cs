@@ -15,6 +15,9 @@ public sealed class AssetReplacerManager
     public static string Folder { get; set; } = "packs";
 
     private IReadOnlyList<AssetPack>? _packs;
+    private FileSystemWatcher? _watcher;
+    // Set by the watcher's thread; the next read of the packs on the UI thread reads them again.
+    private volatile bool _changed;
     private Dictionary<(ulong, ulong), TextureAsset> _textures = new();
     private Dictionary<ulong, SfxAsset> _sounds = new();
     private Dictionary<(int, int, int), XaAsset> _music = new();
@@ -26,15 +29,23 @@ public sealed class AssetReplacerManager
     {
         get
         {
-            if (_packs == null) Reload();
+            Load();
             return _packs!;
         }
+    }
+
+    /// <summary>Reads the packs on first use, and again once their folder changed on disk.</summary>
+    private void Load()
+    {
+        if (_packs == null || _changed) Reload();
     }
 
     /// <summary>Reads the packs folder again.</summary>
     public void Reload()
     {
+        _changed = false;
         var root = Path.GetFullPath(Folder);
+        Watch(root);
         var disabled = ConfigManager.Game.DisabledPacks;
         var packs = new List<AssetPack>();
         if (Directory.Exists(root))
@@ -66,6 +77,23 @@ public sealed class AssetReplacerManager
         Generation++;
     }
 
+    /// <summary>Watches the packs folder and its subfolders, made when missing, so packs changed
+    /// by another program are read again.</summary>
+    private void Watch(string root)
+    {
+        if (_watcher?.Path == root) return;
+        _watcher?.Dispose();
+        Directory.CreateDirectory(root);
+        _watcher = new FileSystemWatcher(root) { IncludeSubdirectories = true };
+        FileSystemEventHandler changed = (_, _) => _changed = true;
+        _watcher.Changed += changed;
+        _watcher.Created += changed;
+        _watcher.Deleted += changed;
+        _watcher.Renamed += (_, _) => _changed = true;
+        _watcher.Error += (_, _) => _changed = true;
+        _watcher.EnableRaisingEvents = true;
+    }
+
     public void SetPackEnabled(string id, bool enabled)
     {
         var disabled = ConfigManager.Game.DisabledPacks;
@@ -78,11 +106,20 @@ public sealed class AssetReplacerManager
     /// <summary>The image for this exact color version, else one for every version.</summary>
     public TextureAsset? ResolveTexture(ulong index, ulong clut)
     {
+        Load();
         var textures = _textures;
         return textures.GetValueOrDefault((index, clut)) ?? textures.GetValueOrDefault((index, 0UL));
     }
 
-    public SfxAsset? ResolveSfx(ulong hash) => _sounds.GetValueOrDefault(hash);
+    public SfxAsset? ResolveSfx(ulong hash)
+    {
+        Load();
+        return _sounds.GetValueOrDefault(hash);
+    }
 
-    public XaAsset? ResolveXa(byte file, byte channel, int lba) => _music.GetValueOrDefault((file, channel, lba));
+    public XaAsset? ResolveXa(byte file, byte channel, int lba)
+    {
+        Load();
+        return _music.GetValueOrDefault((file, channel, lba));
+    }
 }

@@ -138,9 +138,10 @@ public static class PackAuthoring
         Save(pack);
     }
 
+    /// <summary>Removes every entry for the sample, and the file of each.</summary>
     public static void RemoveSound(AssetPack pack, PackContents.Sound sound)
     {
-        File.Delete(FullPath(pack, sound.File));
+        foreach (var entry in pack.Manifest.Sounds.Where(s => PackContents.Hash(s.Hash) == sound.Hash)) DeleteFile(pack, entry.File);
         pack.Manifest.Sounds.RemoveAll(s => PackContents.Hash(s.Hash) == sound.Hash);
         Save(pack);
     }
@@ -171,11 +172,14 @@ public static class PackAuthoring
         Save(pack);
     }
 
-    /// <summary>The texture's file, its entry made the only one for that texture and version.</summary>
+    /// <summary>The texture's file, its entry made the only one for that texture and version; the
+    /// files of the entries it replaces are removed.</summary>
     private static string TextureFile(AssetPack pack, ulong index, ulong clut)
     {
         var file = "textures/" + PackContents.Hex(index) + (clut != 0 ? "-" + PackContents.Hex(clut) : "") + ".png";
-        pack.Manifest.Textures.RemoveAll(t => PackContents.Hash(t.Index) == index && PackContents.Hash(t.Clut) == clut);
+        bool Same(TextureEntryDto t) => PackContents.Hash(t.Index) == index && PackContents.Hash(t.Clut) == clut;
+        foreach (var old in pack.Manifest.Textures.Where(Same)) if (old.File != file) DeleteFile(pack, old.File);
+        pack.Manifest.Textures.RemoveAll(Same);
         pack.Manifest.Textures.Add(new TextureEntryDto { Index = PackContents.Hex(index), Clut = clut != 0 ? PackContents.Hex(clut) : null, File = file });
         Directory.CreateDirectory(Path.GetDirectoryName(FullPath(pack, file))!);
         return file;
@@ -187,7 +191,13 @@ public static class PackAuthoring
     {
         Directory.CreateDirectory(Path.GetDirectoryName(FullPath(pack, file))!);
         File.Copy(source, FullPath(pack, file), true);
-        if (!string.IsNullOrEmpty(old) && old != file) File.Delete(FullPath(pack, old));
+        if (old != file) DeleteFile(pack, old);
+    }
+
+    /// <summary>Deletes a file of the pack; an entry with no file names none.</summary>
+    private static void DeleteFile(AssetPack pack, string? file)
+    {
+        if (!string.IsNullOrEmpty(file)) File.Delete(FullPath(pack, file));
     }
 
     private static void WritePng(string path, int w, int h, byte[] rgba)

@@ -19,13 +19,13 @@ public sealed class DiscFs
     }
 
     /// <summary>
-    /// Finds a file by its path from the root ("DIR/FILE.EXT"), with or without its ";1" version,
-    /// in any case.
+    /// Finds a file by its path from the root ("DIR/FILE.EXT" or "DIR\FILE.EXT"), with or without
+    /// its ";1" version, in any case.
     /// </summary>
     public bool Locate(string path, out int lba, out uint size)
     {
         (lba, size) = _root;
-        foreach (var part in path.Split('/', '\\', StringSplitOptions.RemoveEmptyEntries))
+        foreach (var part in path.Split(['/', '\\'], StringSplitOptions.RemoveEmptyEntries))
         {
             var found = Find(lba, size, Plain(part));
             if (found == null)

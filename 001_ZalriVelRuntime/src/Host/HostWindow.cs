@@ -144,19 +144,12 @@ void main() { Out_Color = Frag_Color * texture(Texture, Frag_UV.st); }";
         return false;
     }
 
+    /// <summary>The window's monitor: its size and refresh rate, zeros when no window is open.</summary>
     public static (int Width, int Height, int RefreshRate) Monitor()
     {
-        try
-        {
-            var monitor = (Window ?? Silk.NET.Windowing.Window.Create(WindowOptions.Default)).Monitor;
-            if (monitor == null) return (0, 0, 0);
-            var mode = monitor.VideoMode;
-            return (mode.Resolution?.X ?? 0, mode.Resolution?.Y ?? 0, mode.RefreshRate ?? 0);
-        }
-        catch (Exception ex) when (ex is InvalidOperationException or DllNotFoundException)
-        {
-            return (0, 0, 0);
-        }
+        if (Window?.Monitor is not { } monitor) return (0, 0, 0);
+        var mode = monitor.VideoMode;
+        return (mode.Resolution?.X ?? 0, mode.Resolution?.Y ?? 0, mode.RefreshRate ?? 0);
     }
 
     public static void Shutdown()

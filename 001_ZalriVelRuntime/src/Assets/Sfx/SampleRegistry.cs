@@ -4,8 +4,8 @@ using ZalriVel.Runtime.Host;
 namespace ZalriVel.Runtime.Assets.Sfx;
 
 /// <summary>
-/// The samples the sound chip played while <see cref="Enabled"/>. The chip notes each sample it
-/// starts with <see cref="Note"/>.
+/// The samples the sound chip played while <see cref="Enabled"/>. The chip would note each sample
+/// it starts with <see cref="Note"/>; it is not here (README), so in a run the list stays empty.
 /// </summary>
 public static class SampleRegistry
 {

@@ -4,7 +4,8 @@ namespace ZalriVel.Runtime.Assets.Textures;
 
 /// <summary>
 /// The textures the game drew while anyone collects them: one entry per image and palette. The
-/// GPU notes each texture it draws with <see cref="Note"/>.
+/// GPU would note each texture it draws with <see cref="Note"/>; it is not here (README), so in a
+/// run the list stays empty.
 /// </summary>
 public static class TextureRegistry
 {
@@ -16,9 +17,6 @@ public static class TextureRegistry
 
     /// <summary>Moves on whenever an entry is added or the list is cleared.</summary>
     public static int Version => Volatile.Read(ref _version);
-
-    /// <summary>Whether anyone collects; notes are dropped otherwise.</summary>
-    public static bool Enabled { get { lock (Gate) return Collectors.Count > 0; } }
 
     /// <summary>Starts or stops collecting on behalf of <paramref name="owner"/>.</summary>
     public static void Collect(object owner, bool on)

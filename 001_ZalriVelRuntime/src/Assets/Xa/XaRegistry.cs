@@ -3,8 +3,8 @@ using ZalriVel.Runtime.Host;
 namespace ZalriVel.Runtime.Assets.Xa;
 
 /// <summary>
-/// The streamed tracks heard while <see cref="Enabled"/>. The CD side notes each track it plays
-/// with <see cref="Note"/>.
+/// The streamed tracks heard while <see cref="Enabled"/>. The CD side would note each track it
+/// plays with <see cref="Note"/>; it is not here (README), so in a run the list stays empty.
 /// </summary>
 public static class XaRegistry
 {

@@ -146,9 +146,9 @@ internal sealed class BiosPickerPopup : IPanel
     {
         try
         {
-            // Decoding takes the whole buffer, so trailing zero bytes are trimmed before stray
-            // spaces.
-            var raw = Encoding.UTF8.GetString(_pathBuf).TrimEnd('\0').Trim();
+            // ImGui ends the text with a zero byte and leaves older bytes after it, so decoding
+            // stops there; stray spaces are trimmed.
+            var raw = Encoding.UTF8.GetString(_pathBuf, 0, Array.IndexOf(_pathBuf, (byte)0)).Trim();
             string? defaultDir = null;
             // Starts the dialog in the file's folder, or in the typed folder; null leaves the
             // start folder to the dialog.
@@ -190,7 +190,7 @@ internal sealed class BiosPickerPopup : IPanel
 
     private void TryConfirm()
     {
-        var raw = Encoding.UTF8.GetString(_pathBuf).TrimEnd('\0').Trim();
+        var raw = Encoding.UTF8.GetString(_pathBuf, 0, Array.IndexOf(_pathBuf, (byte)0)).Trim();
         if (!File.Exists(raw))
         {
             _error = "File was not found please check the path and try again";

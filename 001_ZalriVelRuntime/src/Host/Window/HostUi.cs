@@ -6,7 +6,6 @@ namespace ZalriVel.Runtime.Host.Window;
 /// <summary>The host's ImGui interface: the menu bar, the open panels and the popups.</summary>
 public sealed partial class HostUi : IUserInterface
 {
-    private HostContext? _host;
     private Exception? _crash;
     private int _modTotal = -1, _modCurrent;
     private string _modName = "";
@@ -16,7 +15,6 @@ public sealed partial class HostUi : IUserInterface
 
     public void Load(HostContext host)
     {
-        _host = host;
         ImGui.StyleColorsDark();
         PopupManager.Register(new NoticePopup());
         PanelManager.Register(new BiosPickerPopup());
@@ -51,7 +49,7 @@ public sealed partial class HostUi : IUserInterface
 
     public void EndFrame() { }
 
-    public void Close() => _host = null;
+    public void Close() { }
 
     public void ShowNotice(string message) => NoticePopup.Show(message);
 
@@ -78,7 +76,6 @@ public sealed partial class HostUi : IUserInterface
                 MenuRegistry.OpenThisFrame = true;
                 if (ImGui.MenuItem(Localization.T("menu.file.save_folder"))) PanelManager.Get<SavePickerPopup>()?.Show();
                 if (Setup != null && ImGui.MenuItem(Localization.T("menu.file.setup"))) Setup();
-                if (ImGui.MenuItem(Localization.T("menu.file.quit"))) _host?.Window.Close();
                 ImGui.EndMenu();
             }
             if (ImGui.BeginMenu(Localization.T("menu.mods")))

@@ -79,6 +79,12 @@ public static class PopupManager
 
     public static void Open<T>() where T : Popup => Get<T>()?.Open();
 
+    /// <summary>Closes every open popup: once the window has closed, none can be answered.</summary>
+    public static void CloseAll()
+    {
+        foreach (var popup in Popups.ToArray()) popup.Close();
+    }
+
     /// <summary>Whether any registered popup is open.</summary>
     public static bool AnyOpen => Popups.Any(p => p.IsOpen);
 

@@ -10,9 +10,12 @@ public static class PresentStats
     static double _last, _min = double.MaxValue, _max, _sum;
     static int _count, _doubled, _late;
 
-    public static void Mark()
+    public static void Mark() => Mark(Clock.Elapsed.TotalMilliseconds);
+
+    /// <summary>Marks a present at <paramref name="now"/>, in milliseconds on the clock.</summary>
+    internal static void Mark(double now)
     {
-        double now = Clock.Elapsed.TotalMilliseconds, dt = now - _last;
+        double dt = now - _last;
         _last = now;
         // Gaps over 100 ms are dropped from every statistic, but _last is still updated so the
         // next gap is measured from this present.

@@ -137,7 +137,7 @@ internal sealed class SavePickerPopup : IPanel
     {
         try
         {
-            var raw = Encoding.UTF8.GetString(_pathBuf).TrimEnd('\0').Trim();
+            var raw = Encoding.UTF8.GetString(_pathBuf, 0, Array.IndexOf(_pathBuf, (byte)0)).Trim();
             // The picker starts in the typed folder if it exists, otherwise in the folder
             // currently in use.
             var defaultDir = raw.Length > 0 && Directory.Exists(raw)
@@ -172,7 +172,7 @@ internal sealed class SavePickerPopup : IPanel
 
     private void TryConfirm()
     {
-        var raw = Encoding.UTF8.GetString(_pathBuf).TrimEnd('\0').Trim();
+        var raw = Encoding.UTF8.GetString(_pathBuf, 0, Array.IndexOf(_pathBuf, (byte)0)).Trim();
         // An empty field means the default location, the same as the Use Default button.
         if (raw.Length == 0)
         {

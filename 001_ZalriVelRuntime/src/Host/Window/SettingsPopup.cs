@@ -31,10 +31,11 @@ public sealed class SettingsPopup : Popup
     /// <summary>Waits for the next key pressed to bind it to <paramref name="button"/>.</summary>
     internal void Listen(string button) => Listening = button;
 
-    /// <summary>Binds the key pressed to the listening button; Escape stops listening.</summary>
+    /// <summary>Binds the key pressed to the listening button; Escape stops listening, and a key
+    /// the window cannot name is ignored.</summary>
     internal void OnKey(Key key)
     {
-        if (Listening == null) return;
+        if (Listening == null || key == Key.Unknown) return;
         if (key != Key.Escape) typeof(KeyBindings).GetProperty(Listening)!.SetValue(_keys, key.ToString());
         Listening = null;
     }

@@ -17,15 +17,12 @@ internal sealed class GameBuild
     /// <summary>Where the build is; the setup polls it every frame.</summary>
     public OnboardingPopup.BuildState State { get { lock (_lock) return _state; } }
 
-    /// <summary>The background task, ended once the state is done or failed.</summary>
-    public Task Task { get; private set; } = Task.CompletedTask;
-
     /// <summary>Starts reading <paramref name="files"/> from the disc image at <paramref name="disc"/>.</summary>
     public static GameBuild Start(string disc, IReadOnlyList<(string File, uint Size)> files)
     {
         var build = new GameBuild();
         build.Set(new(Status, 0, files.Count, null, false));
-        build.Task = Task.Run(() => build.Run(disc, files));
+        Task.Run(() => build.Run(disc, files));
         return build;
     }
 
