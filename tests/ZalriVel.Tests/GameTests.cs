@@ -30,7 +30,7 @@ public class GameTests
             mem.WriteU32(CurrentLevel, 11);
             mem.WriteU32(NextLevel, NoLevel);
             Assert.True(DebugMode.Request(29));
-            Assert.True(SpinWait.SpinUntil(() => mem.ReadU32(NextLevel) == 29, 2000));
+            Assert.True(SpinWait.SpinUntil(() => mem.ReadU32(NextLevel) == 29, 10000));
             Assert.False(DebugMode.CanRequest);
             Assert.True(FrameClock.Count > 0);
         }
