@@ -17,7 +17,7 @@ public sealed class DiscTests : IDisposable
     public DiscTests()
     {
         TestHost.FreshSettings();
-        DiscFiles = [("OVL/FIELD.BIN", 8208), ("OVL/MENU.BIN", 4096)];
+        DiscFiles = GameFiles.Select(f => (f.Item1, (uint)f.Item2)).ToArray();
     }
 
     public void Dispose()

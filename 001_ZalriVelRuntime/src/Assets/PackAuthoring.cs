@@ -141,8 +141,9 @@ public static class PackAuthoring
     /// <summary>Removes every entry for the sample, and the file of each.</summary>
     public static void RemoveSound(AssetPack pack, PackContents.Sound sound)
     {
-        foreach (var entry in pack.Manifest.Sounds.Where(s => PackContents.Hash(s.Hash) == sound.Hash)) DeleteFile(pack, entry.File);
-        pack.Manifest.Sounds.RemoveAll(s => PackContents.Hash(s.Hash) == sound.Hash);
+        bool Same(SfxEntryDto s) => PackContents.Hash(s.Hash) == sound.Hash;
+        foreach (var entry in pack.Manifest.Sounds.Where(Same)) DeleteFile(pack, entry.File);
+        pack.Manifest.Sounds.RemoveAll(Same);
         Save(pack);
     }
 
