@@ -1,4 +1,6 @@
+using System.Numerics;
 using System.Reflection;
+using ImGuiNET;
 using StbImageSharp;
 using ZalriVel.Runtime.Assets;
 using ZalriVel.Runtime.Assets.Textures;
@@ -129,6 +131,11 @@ public class AssetPackTests
         TestHost.Frames(3);
         Assert.False(popup.IsOpen);
         Assert.Equal(Manager.Packs.Single().Id, held.GetValue(editor));
+
+        // Clear list, the lowest item down this line, shows its tooltip while hovered.
+        TestHost.When(() => true, () => ImGui.SetWindowPos(editor.Title(), new Vector2(60, 60)));
+        TestHost.ClickLowestItem(626);
+        TestHost.Played();
         editor.IsOpen = false;
     }
 }

@@ -1,8 +1,10 @@
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using ZalriVel.Runtime.Assets;
 using ZalriVel.Runtime.Assets.Decoders;
 using ZalriVel.Runtime.Assets.Sfx;
 using ZalriVel.Runtime.Assets.Xa;
+using ZalriVel.Runtime.Host.Window;
 
 namespace ZalriVel.Tests;
 
@@ -69,6 +71,17 @@ public class AudioTests
         Assert.Equal((2, 18900, 18 * 224), (stereo.Channels, stereo.Rate, stereo.Pcm.Length));
         Assert.Equal(new short[] { 1, 2, 1, 2 }, stereo.Pcm[..4]);
         Assert.Null(XaExport.Decode(0, 2, 0, 900));
+
+        // The editor's Play on a track not yet decoded plays it once decoded, after an earlier
+        // preview has ended by itself.
+        var editor = new AssetPackEditor();
+        const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+        typeof(AssetPackEditor).GetMethod("Play", Private)!.Invoke(editor, ["s1", new short[1], 1, 8000]);
+        Thread.Sleep(5);
+        Assert.Null(typeof(AssetPackEditor).GetMethod("XaOriginal", Private)!.Invoke(editor, [1, 1, 0]));
+        var playing = typeof(AssetPackEditor).GetField("_playing", Private)!;
+        for (var wait = 0; wait < 250 && (string?)playing.GetValue(editor) != "x1:1:0"; wait++) Thread.Sleep(20);
+        Assert.Equal("x1:1:0", playing.GetValue(editor));
     }
 
     [Fact]

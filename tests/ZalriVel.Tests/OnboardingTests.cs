@@ -169,6 +169,10 @@ public class OnboardingTests
         Assert.Equal([0, 0, 0, 0], tiers[0]);
         Assert.Equal([(0, 100.0), (0, null)], pages.Select(c => (c.Option, c.Value)));
         Assert.NotSame(spec.Pages[0].Presets[0], pages[0]);
+
+        // A group that lacks the preset's tier is kept as it is.
+        spec.Categories[0].Groups[0].Tiers.RemoveAt(2);
+        Assert.Equal([-1, 2, 2, 2], Onboarding.Preset(spec, 2).Tiers[0]);
     }
 
     [Fact]

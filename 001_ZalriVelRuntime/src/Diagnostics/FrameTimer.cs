@@ -353,7 +353,8 @@ public static class FrameTimer {
         // With defaults, sample 1 is taken at the 180th consecutive stale present, and samples
         // 2..12 follow at 240, 300, ..., 840. At 60 presents/s that is 3 s in and then once a
         // second until 14 s.
-        _staleRun++;
+        // The stall's time counts from its first stale present.
+        if (++_staleRun == 1) _stallStartTicks = now;
 
         if (!_stallFired) {
             // Not one yet. A short stale stretch is an ordinary load or screen
@@ -362,7 +363,6 @@ public static class FrameTimer {
 
             _stallFired = true;
             _stallEpisode++;
-            _stallStartTicks = now;
             _stallStartDraws = _drawTotal;
             _presentsSinceSample = 0;
             SampleStall(now, first: true);

@@ -244,10 +244,11 @@ public static class DynamicCode
                         return;
                     }
                     case 26:
-                        // When rt is register zero, the divisor is always zero, and LO and HI are
-                        // both set to zero.
-                        if (rt == 0) { c.LO = 0; c.HI = 0; }
-                        else if (c[rt] != 0)
+                        // A zero divisor, register zero included, gives the hardware's results:
+                        // LO is -1 for a dividend of 0 or more and 1 for a negative one, HI the
+                        // dividend.
+                        if (rt == 0 || c[rt] == 0) { c.LO = (int)c[rs] < 0 ? 1u : 0xFFFFFFFFu; c.HI = c[rs]; }
+                        else
                         {
                             // MIN_VALUE / -1 is handled separately because C# throws on that
                             // overflow; LO stays 0x80000000 and HI 0.
@@ -256,8 +257,9 @@ public static class DynamicCode
                         }
                         return;
                     case 27:
-                        if (rt == 0) { c.LO = 0; c.HI = 0; }
-                        else if (c[rt] != 0) { uint n = c[rs], d = c[rt]; c.LO = n / d; c.HI = n % d; }
+                        // A zero divisor gives LO 0xFFFFFFFF and HI the dividend.
+                        if (rt == 0 || c[rt] == 0) { c.LO = 0xFFFFFFFFu; c.HI = c[rs]; }
+                        else { uint n = c[rs], d = c[rt]; c.LO = n / d; c.HI = n % d; }
                         return;
                     case 32: case 33: c[rd] = c[rs] + c[rt]; return;
                     case 34: case 35: c[rd] = c[rs] - c[rt]; return;

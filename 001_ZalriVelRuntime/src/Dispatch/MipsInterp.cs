@@ -258,17 +258,19 @@ public static class MipsInterp
                     case 0x1a: // div: LO=quot HI=rem
                     {
                         int n = (int)c[(int)rs], dv = (int)c[(int)rt];
-                        // int.MinValue / -1 would throw in C#; a zero divisor leaves HI and LO
-                        // unchanged.
+                        // int.MinValue / -1 would throw in C#; a zero divisor gives LO -1 for a
+                        // dividend of 0 or more and 1 for a negative one, and HI the dividend.
                         if (dv == -1 && n == int.MinValue) { c.LO = 0x80000000u; c.HI = 0; }
                         else if (dv != 0) { c.LO = (uint)(n / dv); c.HI = (uint)(n % dv); }
+                        else { c.LO = n < 0 ? 1u : 0xFFFFFFFFu; c.HI = (uint)n; }
                         break;
                     }
                     case 0x1b: // divu
                     {
                         uint un = c[(int)rs], udv = c[(int)rt];
-                        // A zero divisor leaves HI and LO unchanged.
+                        // A zero divisor gives LO 0xFFFFFFFF and HI the dividend.
                         if (udv != 0) { c.LO = un / udv; c.HI = un % udv; }
+                        else { c.LO = 0xFFFFFFFFu; c.HI = un; }
                         break;
                     }
                     // The trapping and non-trapping forms share one path: the sum wraps with no

@@ -127,9 +127,9 @@ public static class Repaints
         if (state < 2 || state > 60) return;
 
         var kit = Active;
-        // After a paint is taken off, this keeps running until every table has been put back, then
-        // stops touching memory.
-        if (kit == null && Tables.All(t => t.Painted == null)) return;   // nothing of ours on screen: leave the game's colours alone
+        // After a paint is taken off, this keeps running until every table and CLUT has been put
+        // back, then stops touching memory.
+        if (kit == null && Tables.All(t => t.Painted == null) && _cluts.Count == 0) return;   // nothing of ours on screen: leave the game's colours alone
 
         try
         {
@@ -325,10 +325,12 @@ public static class Repaints
         {
             bool ours = true;
             for (int i = 0; i < 16 && ours; i++) ours = gpu.Vram[place.Item2 * 1024 + place.Item1 + i] == dst[i];
-            // A CLUT the game has since overwritten is left as it is; the record is still dropped.
-            if (ours && gpu.Gp0Idle) Upload(gpu, place, src);
+            // A CLUT the game has since overwritten is left as it is and its record dropped; ours
+            // is kept while GP0 is busy, and put back on a later pass.
+            if (ours && !gpu.Gp0Idle) continue;
+            if (ours) Upload(gpu, place, src);
+            _cluts.Remove(place);
         }
-        _cluts.Clear();
     }
 
     /// <summary>A fur clut: at least 12 strongly warm colours.</summary>

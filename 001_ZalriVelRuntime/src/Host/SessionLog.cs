@@ -36,7 +36,13 @@ public static class SessionLog
             Console.SetError(tee);
             Console.WriteLine($"[Log] {AppVersion()} started {DateTime.Now:yyyy-MM-dd HH:mm:ss}, OS {Environment.OSVersion}");
         }
-        catch (Exception e) { _original?.WriteLine("[Log] could not open the session log: " + e.Message); }
+        catch (Exception e)
+        {
+            // No log is open, so a later Start tries again; before the console was redirected
+            // the message goes to it as it is.
+            Path = null;
+            (_original ?? Console.Out).WriteLine("[Log] could not open the session log: " + e.Message);
+        }
     }
 
     /// <summary>Opens the log folder in the system's file browser.</summary>

@@ -59,7 +59,10 @@ public static class Skins
             if (lvl is < 2 or > 60) return;
 
             // The rig is built on a thread; until it is ready the player is shown as recorded.
-            if (!_rigs.TryGetValue(skin, out var rig))
+            Rig? rig;
+            // Read under the lock the build task writes under.
+            lock (_rigs) _rigs.TryGetValue(skin, out rig);
+            if (rig == null)
             {
                 var building = _build;
                 // Only one rig is built at a time; a second skin waits for the first build to end.

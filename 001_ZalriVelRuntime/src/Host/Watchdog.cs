@@ -115,8 +115,9 @@ public static class Watchdog
                         try { Report(0); } catch (Exception e) { Console.WriteLine("[watchdog] report failed: " + e.Message); }
                         Thread.Sleep(300);
                     }
-                    continue;
                 }
+                // The repeat timer is kept between blank reports, so they come every 10 s.
+                continue;
             }
             // Game frames are fresh, none have arrived yet, or turbo is on: no stall. The repeat
             // timer is cleared only when the present loop is also healthy, so the next real hang

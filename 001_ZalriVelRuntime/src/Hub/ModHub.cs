@@ -240,9 +240,10 @@ public static class ModHub
     public static void Uninstall(HubEntry entry) => Run(entry, new HubJob { Removing = true }, _ =>
     {
         string folder = Path.Combine(DirectoryFor(entry.Type), entry.Id);
-        // Only folders holding a hub marker are deleted, so a folder in Conflict state is never
-        // removed.
-        if (!File.Exists(Path.Combine(folder, MarkerName)))
+        // Only folders holding this entry's hub marker are deleted, so a folder in Conflict state
+        // is never removed; a malformed marker throws.
+        string marker = Path.Combine(folder, MarkerName);
+        if (!File.Exists(marker) || JsonSerializer.Deserialize<Marker>(File.ReadAllText(marker))?.Id != entry.Id)
             throw new IOException($"\"{folder}\" was not installed by the mod hub");
         Directory.Delete(folder, recursive: true);
         return Task.CompletedTask;

@@ -19,6 +19,7 @@ internal static partial class EdgeScenery
 {
     static int _levelId = -1;
     static int _loading = -1;
+    static readonly object LevelLock = new();
     public static readonly bool Debug = Environment.GetEnvironmentVariable("CRASH3_EDGES_DEBUG") == "1";
     /// <summary>With =2, draws the whole model without learning from or
     /// leaving out what the game drew, to test whether the projection
@@ -764,20 +765,22 @@ internal static partial class EdgeScenery
         int id = (int)mem.ReadU32(0x80060ABCu);
         // Ids outside 2..0x3C are ignored, as is a level that is already loaded or still loading.
         if (id == _levelId || id == _loading || id is < 2 or > 0x3C) return;
-        _loading = id;
         // The old level is dropped at once, so the drawer stops using it while the new one loads.
-        _level = null;
+        lock (LevelLock) { _loading = id; _level = null; }
         // Reading the level off the disc is slow, so it runs on a task,
         // and the drawer treats the level as not there while it reads.
         Task.Run(() =>
         {
             var parsed = LoadLevel(id);
             // If another level was asked for while this one was reading, the result is thrown
-            // away.
-            if (_loading != id) return;
-            _level = parsed;
-            _levelId = id;
-            _loading = -1;
+            // away. The lock keeps a newer request from landing between the check and the install.
+            lock (LevelLock)
+            {
+                if (_loading != id) return;
+                _level = parsed;
+                _levelId = id;
+                _loading = -1;
+            }
         });
     }
 }

@@ -98,7 +98,7 @@ public static class MemoryWatch
 
     public static void Read(uint phys, int size)
     {
-        if (!_readsLive || _readHits > ReadMostHits) return;
+        if (!WatchingReads || !_readsLive || _readHits > ReadMostHits) return;
 
         // Masking to 29 bits folds the segments onto one physical address: 0x80087f60 and
         // 0xA0087f60 both give 0x00087f60.

@@ -252,13 +252,13 @@ public static class DuckStationTextures
 
     /// <summary>
     /// Texel columns become VRAM words: a P4 rectangle at X=8, W=16 on pageX=64 spans words 66 to
-    /// 70, width 4.
+    /// 70, width 4. The end rounds up, so a partly covered last word is included.
     /// </summary>
     static (int X, int W) VramSpan(RectGroup g, int pageX)
     {
         int shift = Shift(g.Mode);
         int x0 = pageX + (g.X >> shift);
-        int x1 = pageX + ((g.X + g.W) >> shift);
+        int x1 = pageX + ((g.X + g.W + (1 << shift) - 1) >> shift);
         return (x0, x1 - x0);
     }
 

@@ -760,7 +760,7 @@ internal sealed class AssetPackEditor : IPanel
 
     // ----------------------- audio preview ------------------------------
 
-    private string _playing;
+    private volatile string _playing;
 
     private void Play(string id, short[] pcm, int channels, int rate)
     {
@@ -1132,8 +1132,8 @@ internal sealed class AssetPackEditor : IPanel
                     _xaDecoding.Remove(key);
                 }
                 // Starts playback itself when decoding ends, so the click that began the decode
-                // still plays. It only does so when no other preview is marked as playing.
-                if (clip != null && _playing == null)
+                // still plays. It only does so when no other preview is playing.
+                if (clip != null && !Audio.PreviewPlaying)
                 {
                     Audio.Preview(clip.Pcm, clip.Channels, clip.Rate);
                     _playing = "x" + key;

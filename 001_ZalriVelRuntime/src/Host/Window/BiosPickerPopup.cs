@@ -198,12 +198,18 @@ internal sealed class BiosPickerPopup : IPanel
         }
 
         var length = new FileInfo(raw).Length;
-        // A size mismatch only sets a warning; the path is still saved below.
+        // A size mismatch first shows a warning and keeps the popup open; confirming again with
+        // that warning shown saves the path below.
         if (length != RealBiosSize)
         {
-            _warning =
+            var warning =
                 $"This file is {length:N0} bytes; a real PS1 BIOS is exactly 512 KB. " +
                 "It may still work, but double-check you picked the right file.";
+            if (_warning != warning)
+            {
+                _warning = warning;
+                return;
+            }
         }
 
         ConfigManager.Game.BiosPath = raw;

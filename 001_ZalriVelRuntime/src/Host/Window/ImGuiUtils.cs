@@ -168,9 +168,10 @@ internal static class ImGuiUtils
         Vector2 min = ImGui.GetCursorScreenPos();
         float width = ImGui.GetContentRegionAvail().X;
 
-        // Wrap position is window-local while min is in screen space. Both leave FramePadding on
-        // each side so the measured height matches what TextWrapped lays out.
-        ImGui.PushTextWrapPos(ImGui.GetCursorPosX() + width - padding.X * 2f);
+        // Wrap position is window-local while min is in screen space. The text starts one
+        // FramePadding in and wraps one before the right edge, the width measured below, so the
+        // measured height matches what TextWrapped lays out.
+        ImGui.PushTextWrapPos(ImGui.GetCursorPosX() + width - padding.X);
         Vector2 wrapped = ImGui.CalcTextSize(text, width - padding.X * 2f);
 
         Vector2 max = min + new Vector2(width, wrapped.Y + padding.Y * 2f);
@@ -196,8 +197,7 @@ internal static class ImGuiUtils
         if (!ImGui.IsItemHovered(ImGuiHoveredFlags.AllowWhenDisabled)) return;
 
         ImGui.BeginTooltip();
-        using Scope _ = Wrap();
-        ImGui.TextUnformatted(tip);
+        using (Wrap()) ImGui.TextUnformatted(tip);
         ImGui.EndTooltip();
     }
 
@@ -208,8 +208,7 @@ internal static class ImGuiUtils
         if (ImGui.IsItemHovered())
         {
             ImGui.BeginTooltip();
-            using Scope _ = Wrap();
-            ImGui.TextUnformatted(tip);
+            using (Wrap()) ImGui.TextUnformatted(tip);
             ImGui.EndTooltip();
         }
     }

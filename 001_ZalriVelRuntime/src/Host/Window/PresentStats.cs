@@ -7,7 +7,8 @@ namespace ZalriVel.Runtime.Host.Window;
 public static class PresentStats
 {
     static readonly System.Diagnostics.Stopwatch Clock = System.Diagnostics.Stopwatch.StartNew();
-    static double _last, _min = double.MaxValue, _max, _sum;
+    // _last starts at minus infinity, so the first gap is infinite and dropped.
+    static double _last = double.NegativeInfinity, _min = double.MaxValue, _max, _sum;
     static int _count, _doubled, _late;
 
     public static void Mark() => Mark(Clock.Elapsed.TotalMilliseconds);

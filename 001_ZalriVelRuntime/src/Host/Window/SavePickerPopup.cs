@@ -199,6 +199,7 @@ internal sealed class SavePickerPopup : IPanel
         // directory on a later launch.
         ConfigManager.Game.SavePath = Path.GetFullPath(raw);
         ConfigManager.SaveGame();
+        _error = "";
         // In setup the popup closes at once; otherwise it stays open to show the notice.
         if (_setup)
         {

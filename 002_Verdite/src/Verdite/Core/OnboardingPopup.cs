@@ -616,10 +616,12 @@ internal sealed partial class OnboardingPopup : Popup
         Dim("verdite.setup.tiers.intro");
         ImGui.PushStyleVar(ImGuiStyleVar.ItemSpacing, new Vector2(style.ItemSpacing.X, style.ItemSpacing.Y * 0.5f));
 
-        // The whole page in one mode, for the reader who already knows what they want.
+        // The whole page in one mode, for the reader who already knows what they want. A group
+        // that defines no such tier keeps its choice.
         if (PresetRow(cat) is { } tier)
             for (var i = 0; i < cat.Groups.Count; i++)
-                _tiers[_catAt][i] = tier;
+                if (tier < cat.Groups[i].Tiers.Count)
+                    _tiers[_catAt][i] = tier;
 
         // Fixed columns: the label, then the switch and its description. This keeps the
         // text lined up from row to row.
@@ -970,17 +972,17 @@ internal sealed partial class OnboardingPopup : Popup
     private static string Printf(string format, double v)
     {
         // Only the first %f or %d, with an optional precision, is filled in; a format with neither
-        // is returned unchanged.
+        // is returned as it is. Either way an escaped %% prints as one %.
         var spec = Regex.Match(format, @"%(?:\.(\d+))?([fd])");
         if (!spec.Success)
-            return format;
+            return format.Replace("%%", "%");
         // %d rounds half to even, as Math.Round does by default, so 2.5 prints 2. A %f without
         // precision prints six decimals. The invariant culture keeps the decimal point the same in
         // every language.
         var text = spec.Groups[2].Value == "d"
             ? Math.Round(v).ToString(CultureInfo.InvariantCulture)
             : v.ToString("F" + (spec.Groups[1].Success ? spec.Groups[1].Value : "6"), CultureInfo.InvariantCulture);
-        return format[..spec.Index] + text + format[(spec.Index + spec.Length)..];
+        return format[..spec.Index].Replace("%%", "%") + text + format[(spec.Index + spec.Length)..].Replace("%%", "%");
     }
 
     private void Summary()
