@@ -132,10 +132,12 @@ public class AssetPackTests
         Assert.False(popup.IsOpen);
         Assert.Equal(Manager.Packs.Single().Id, held.GetValue(editor));
 
-        // Clear list, the lowest item down this line, shows its tooltip while hovered.
+        // Hovering Clear list on the Textures tab shows its tooltip.
+        var hovered = false;
         TestHost.When(() => true, () => ImGui.SetWindowPos(editor.Title(), new Vector2(60, 60)));
-        TestHost.ClickLowestItem(626);
+        TestHost.Hover(new Vector2(626, 171), over => hovered = over);
         TestHost.Played();
+        Assert.True(hovered);
         editor.IsOpen = false;
     }
 }

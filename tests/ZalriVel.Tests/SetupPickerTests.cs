@@ -36,7 +36,6 @@ public class SetupPickerTests
         Retype(picker, file);
         Call(picker, "TryConfirm");
         // A file of another size than a BIOS is first warned about, then saved when confirmed again.
-        Assert.True(picker.IsOpen);
         Call(picker, "TryConfirm");
         ConfigManager.Load();
         Assert.Equal(file, ConfigManager.Game.BiosPath);

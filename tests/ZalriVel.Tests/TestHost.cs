@@ -104,6 +104,21 @@ internal static class TestHost
         ImGui.GetIO().SetAppAcceptingEvents(true);
     }
 
+    /// <summary>Holds the mouse at <paramref name="at"/> for three frames, then tells
+    /// <paramref name="hovered"/> whether an item shows hovered.</summary>
+    public static void Hover(Vector2 at, Action<bool> hovered) => Queue(HoverAt(at, hovered));
+
+    private static IEnumerable<object?> HoverAt(Vector2 at, Action<bool> hovered)
+    {
+        for (var frame = 0; frame < 3; frame++)
+        {
+            Mouse(at, false);
+            yield return null;
+        }
+        hovered(ImGui.IsAnyItemHovered());
+        ImGui.GetIO().SetAppAcceptingEvents(true);
+    }
+
     /// <summary>The mouse at <paramref name="at"/> on the next frame, its left button as given.</summary>
     private static void Mouse(Vector2 at, bool down)
     {
